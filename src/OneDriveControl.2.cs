@@ -235,7 +235,7 @@ namespace OneDrive
                                     {
                                         long bytesread = 0;
                                         long diff;
-                                        long block = i;
+                                        long block = i * bytesMaxCount;
                                         long s_toclient;
                                         bool smallsize = false;
                                         if (_FileInfo.Length - block > bytesMaxCount)
@@ -321,10 +321,42 @@ namespace OneDrive
 
 
         /// <summary>
+        /// Piece size of UploadFileSeparateAsync, a multiple of 320 KiB as upload sessions ask.
+        /// </summary>
+        private const long bytesMaxCount = 60 * 1024 * 1024;
+
+        /// <summary>
+        /// Creates an upload session for the file in folder folderId of drive driveId, carrying its
+        /// last-write time (date_h16, milliseconds since 1601 UTC), and counts its pieces.
+        /// </summary>
+        private async Task<UploadSession> ResumableUpload(string name, string driveId, string folderId, string teamSite, long length, long date_h16, string datezone, CancellationToken cancellationToken)
+        {
+            if (string.IsNullOrEmpty(access_token))
+            {
+                access_token = await new WebWindow.LoginLiveID().Login(cancellationToken);
+            }
+            var json = "{\"item\": {\"@microsoft.graph.conflictBehavior\": \"replace\", \"fileSystemInfo\": {\"lastModifiedDateTime\": \""
+                + DateTime.FromFileTimeUtc(date_h16 * 10000).ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + "\"}}}";
+            using (var client = new HttpClient())
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, APIbase + "/drives/" + driveId + "/items/" + folderId + ":/" + name + ":/upload.createSession");
+                request.Headers.Add("Authorization", "Bearer " + access_token);
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+                using (var response = await client.SendAsync(request, cancellationToken))
+                {
+                    response.EnsureSuccessStatusCode();
+                    var session = ParseItemJson<UploadSession>(await response.Content.ReadAsStringAsync());
+                    session.whole_p = (length + bytesMaxCount - 1) / bytesMaxCount;
+                    return session;
+                }
+            }
+        }
+
+        /// <summary>
         /// Returns 0 if the source is missing, 2 if IsEnouphSize refuses the space, and 1 when the
         /// copy is done.
         /// </summary>
-        public async Task<int> CopyFileSeparateAsync(string sourcePath, string destinationPath, CancellationToken cancellationToken = default(CancellationToken))
+        public async Task<int> CopyFileSeparateLocalAsync(string sourcePath, string destinationPath, CancellationToken cancellationToken = default(CancellationToken))
         {
             if (!File.Exists(sourcePath))
             {

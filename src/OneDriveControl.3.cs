@@ -11,7 +11,7 @@ namespace OneDrive
 	public partial class OneDriveControl
 	{
 
-		private async Task downloadmultistream(string target, string filename, CancellationToken cancellationToken)
+		internal async Task downloadmultistream(string target, string filename, CancellationToken cancellationToken)
 		{
 			cancellationToken.ThrowIfCancellationRequested();
 			ResponseFolder target_file = await GetFile_path(target, cancellationToken);

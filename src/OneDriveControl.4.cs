@@ -106,13 +106,13 @@ namespace OneDrive
 				try
 				{
 					string getstr;
-					// Absolute URLs are sent as given with no token appended; relative paths get
-					// APIbase and access_token added.
-					if( target_url.StartsWith( "https://" ) )
+					// Absolute URLs (nextLink, http or https) are sent as given with no token appended;
+					// relative paths get APIbase and access_token added.
+					if( target_url.StartsWith( "https://" ) || target_url.StartsWith( "http://" ) )
 						getstr = target_url;
 					else
 					{
-						getstr = this.APIbase + target_url;
+						getstr = APIbase + target_url;
 						// Appends with '&' when the path already has a query, e.g.
 						// "/drive/root/view.search?q=a" becomes "...?q=a&access_token=...".
 						getstr = getstr + (getstr.Contains( '?' ) ? "&" : "?") + "access_token=" + Uri.EscapeUriString( this.access_token );
@@ -164,11 +164,11 @@ namespace OneDrive
 					try
 					{
 						string getstr;
-						if( target_url.StartsWith( "https://" ) )
+						if( target_url.StartsWith( "https://" ) || target_url.StartsWith( "http://" ) )
 							getstr = target_url;
 						else
 						{
-							getstr = this.APIbase + target_url;
+							getstr = APIbase + target_url;
 							getstr = getstr + (getstr.Contains( '?' ) ? "&" : "?") + "access_token=" + Uri.EscapeUriString( this.access_token );
 						}
 

@@ -184,58 +184,5 @@ namespace OneDrive
 		}
 
 
-		/// <summary>
-		/// Unlike the other methods, this has no try/catch, so HTTP errors and cancellation
-		/// propagate to the caller as exceptions.
-		/// </summary>
-		public async Task<string> MoveItem(string target_url, string data, CancellationToken ct)
-		{
-			string res_mvItem = "";
-			ct.ThrowIfCancellationRequested();
-
-			using (var client = new HttpClient())
-			{
-				if (string.IsNullOrEmpty(access_token))			// 未ログイン
-				{
-					var login = new LoginLiveID();
-					access_token = await login.Login();     // アクセス トークンを取得する
-				}
-
-				client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
-				var APIurl = OneDriveControl.APIbase + target_url;
-				using (HttpRequestMessage requestMessage = new HttpRequestMessage(new System.Net.Http.HttpMethod("PATCH"), APIurl))
-				{
-					requestMessage.Headers.Add("Authorization", "Bearer " + access_token);
-
-					var content = new StringContent(data, Encoding.UTF8, "application/json");
-					content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json");
-					requestMessage.Content = content;
-
-					using (HttpResponseMessage response = await client.SendAsync(requestMessage, ct))
-					{
-						if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)		// Unauthorized
-							{
-								access_token = "";
-								errorstr = "Authorized...";
-								// The retry keeps the caller's cancellation token, so it can still
-								// be cancelled.
-								return await MoveItem(target_url, data, ct).ConfigureAwait(false);
-							}
-							else
-							{
-								// Any non-success status other than 401 throws
-								// HttpRequestException here.
-								response.EnsureSuccessStatusCode();			// 一応
-								string response_body = await response.Content.ReadAsStringAsync();
-								res_mvItem = response_body;
-								errorstr = null;
-							}
-					}
-
-				}
-			}
-
-			return res_mvItem;
-		}
 	}
 }

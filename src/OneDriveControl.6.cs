@@ -207,7 +207,7 @@ namespace OneDrive
                             // https://msdn.microsoft.com/ja-jp/library/system.net.http.headers.rangeheadervalue.aspx
                             client.DefaultRequestHeaders.Range = new RangeHeaderValue((long)FromByte, (long)ToByte);
 
-                            string request_url = "https://api.onedrive.com/v1.0/drive/items/" + target.id + "/content";
+                            string request_url = APIbase + "/drive/items/" + target.id + "/content";
                             request_url += "?access_token=" + Uri.EscapeUriString(access_token);
 
                             var response = await client.GetAsync(request_url, HttpCompletionOption.ResponseHeadersRead, ct);

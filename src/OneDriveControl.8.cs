@@ -30,7 +30,7 @@ namespace OneDrive
     {
       cancellationToken.ThrowIfCancellationRequested();
       var destPath = ChangeFilenameOneDrive(Path.GetFileName(sourcePath));
-      string destinationFolderresponse = await CreateFolder_withId(destination_id, destPath, cancellationToken);
+      string destinationFolderresponse = await CreateFolderById(destination_id, destPath, cancellationToken);
       ResponseFolder motherFolder = null;
 
       // If folder creation returns nothing, no temporary files are made and 0 is returned.
@@ -66,7 +66,7 @@ namespace OneDrive
           {
             using (FileStream stream = new FileStream(destPath + "\\" + x.ToString("0000"), FileMode.Open))
             {
-              memoryResponse = await UploadContent_Simple_withId(stream, x.ToString("0000"), motherFolder.id, cancellationToken);
+              memoryResponse = await UploadFile(stream, x.ToString("0000"), motherFolder.id, cancellationToken);
             }
             if (memoryResponse == "")
             {
@@ -101,7 +101,7 @@ namespace OneDrive
         // The header "0000" is uploaded only after every chunk has been stored.
         using (FileStream fs3 = new FileStream(destPath + "\\" + "0000", FileMode.Open))
         {
-          await UploadContent_Simple_withId(fs3, "0000", motherFolder.id, cancellationToken);
+          await UploadFile(fs3, "0000", motherFolder.id, cancellationToken);
         }
         return num;
       }

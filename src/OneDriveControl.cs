@@ -14,7 +14,7 @@ namespace OneDrive
 {
     public partial class OneDriveControl
     {
-        public const string APIbase = "https://api.onedrive.com/v1.0";
+        public static string APIbase { get { return Properties.Settings.Default.APIbase; } }
 
         public string errorstr { get; private set; }
         public const int concurrency = 4;
@@ -32,7 +32,7 @@ namespace OneDrive
         //return:ファイルデータ
         private async Task<MemoryStream> DownloadBuf(ResponseFolder target,CancellationToken cancellationToken = default(CancellationToken))
         {
-            long poolsize = target.length;
+            long poolsize = (long)target.size;
             // Rounds the block count up so a partial last block is still fetched. For example, 40
             // MiB with 16 MiB blocks gives 3 blocks, and a zero-length file gives 0 blocks and an
             // empty stream.
@@ -99,16 +99,6 @@ namespace OneDrive
 
             return buf;
         }
-        private async Task<FolderRequest> CheckNextItem(FolderRequest item, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            var json = await client.GetStringAsync(item.next_value);
-            return ParseItemJson<FolderRequest>(json);
-        }
-        private async Task<SearchRequest> CheckNextSearchItem(SearchRequest item, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            var json = await client.GetStringAsync(item.next_value);
-            return ParseItemJson<SearchRequest>(json);
-        }
 
         public async Task<FolderRequest> GetFolder_id(
             string target_id = null,
@@ -116,10 +106,10 @@ namespace OneDrive
         {
             FolderRequest folder;
 
-            var json = GetFolderJson_withId(target_id).Result;
+            var json = GetFolderJson_withId(target_id, cancellationToken).Result;
             
             if(json != null)
-                folder = ParseItemJson<FolderRequest>(json);
+                folder = json;
             else
                 folder = new FolderRequest();
 
@@ -127,8 +117,8 @@ namespace OneDrive
             //最初の項目には@odata.nextLink(httpリンク)がぶら下がっており、リンクを叩くと、次の項目を出力してくれる。
             do
             {
-                // Follows @odata.nextLink pages until a page comes back with next_value null.
-                if (folder_next.next_value != "" && folder_next.next_value != null)
+                // Follows @odata.nextLink pages until a page comes back with nextLink null.
+                if (folder_next.nextLink != "" && folder_next.nextLink != null)
                 {
                     folder_next = await CheckNextItem(folder_next, cancellationToken);
                     // Earlier accumulated items are appended after the newly fetched page, so the
@@ -136,7 +126,7 @@ namespace OneDrive
                     folder_next.value.AddRange(folder.value);
                     folder = folder_next;
                 }
-            } while (folder_next.next_value != null);
+            } while (folder_next.nextLink != null);
 
 
             // The last fetched page carries the full accumulated list. When there is no next link,
@@ -149,10 +139,10 @@ namespace OneDrive
         {
             FolderRequest folder;
 
-            var json = GetFolderJson_withPath(target_path).Result;
+            var json = GetFolderJson_withPath(target_path, cancellationToken).Result;
 
             if (json != null)
-                folder = ParseItemJson<FolderRequest>(json);
+                folder = json;
             else
                 folder = new FolderRequest();
 
@@ -160,13 +150,13 @@ namespace OneDrive
             //最初の項目には@odata.nextLink(httpリンク)がぶら下がっており、リンクを叩くと、次の項目を出力してくれる。
             do
             {
-                if (folder_next.next_value != "" && folder_next.next_value != null)
+                if (folder_next.nextLink != "" && folder_next.nextLink != null)
                 {
                     folder_next = await CheckNextItem(folder_next, cancellationToken);
                     folder_next.value.AddRange(folder.value);
                     folder = folder_next;
                 }
-            } while (folder_next.next_value != null);
+            } while (folder_next.nextLink != null);
 
 
             return folder_next;
@@ -182,11 +172,11 @@ namespace OneDrive
             ResponseFolder file;
 
             //対象ファイル（情報つきのファイル）のIDを取得
-            var json = GetFileJson_withId(target_id).Result;
+            var json = GetFileJson_withId(target_id, cancellationToken).Result;
 
             //ファイル情報のデータを読み込み
             if (json != null)
-                file = ParseItemJson<ResponseFolder>(json);
+                file = json;
             else
                 file = new ResponseFolder();
 
@@ -200,11 +190,11 @@ namespace OneDrive
             ResponseFolder file;
 
             //対象ファイル（情報つきのファイル）のIDを取得
-            var json = GetFileJson_withPath(target_path).Result;
+            var json = GetFileJson_withPath(target_path, cancellationToken).Result;
 
             //ファイル情報のデータを読み込み
             if (json != null)
-                file = ParseItemJson<ResponseFolder>(json);
+                file = json;
             else
                 file = new ResponseFolder();
 
@@ -220,10 +210,10 @@ namespace OneDrive
         {
             SearchRequest search;
 
-            var json = GetJson_Search(target_str).Result;
+            var json = GetJson_Search(target_str, cancellationToken).Result;
 
             if (json != null)
-                search = ParseItemJson<SearchRequest>(json);
+                search = json;
             else
                 search = new SearchRequest();
 
@@ -232,20 +222,20 @@ namespace OneDrive
             do
             {
                 // Same paging rule as folders: each search page is merged with the items gathered
-                // so far until next_value is null.
-                if (search_next.next_value != "" && search_next.next_value != null)
+                // so far until nextLink is null.
+                if (search_next.nextLink != "" && search_next.nextLink != null)
                 {
                     search_next = await CheckNextSearchItem(search_next, cancellationToken);
                     search_next.value.AddRange(search.value);
                     search = search_next;
                 }
-            } while (search_next.next_value != null);
+            } while (search_next.nextLink != null);
 
 
             return search_next;
         }
 
-        private T ParseItemJson<T>(string response)
+        internal T ParseItemJson<T>(string response)
         {
             // A null or empty body yields default(T), which is null for reference types rather
             // than an empty object.
@@ -257,6 +247,17 @@ namespace OneDrive
             using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(response)))
             {
                 return (T)serializer.ReadObject(ms);
+            }
+        }
+
+        private static string JsonSerialize<T>(T item)
+        {
+            var serializer = new DataContractJsonSerializer(typeof(T));
+
+            using (var ms = new MemoryStream())
+            {
+                serializer.WriteObject(ms, item);
+                return Encoding.UTF8.GetString(ms.ToArray());
             }
         }
 
@@ -285,12 +286,13 @@ namespace OneDrive
         {
             //送り先ファイルの数を取得
             int conc;
-            // Counts 64 MiB parts, capped at concurrency. For example, 100 MiB gives 100/64 = 1 by
-            // integer division, plus 1, for 2 parts, and 128 MiB gives exactly 2.
-            if (target.length % FileSplitSize == 0)
-                conc = (int)Math.Min(target.length / FileSplitSize, concurrency);
+            // Counts the DownloadBlock parts that DownloadPart returns, capped at concurrency. For
+            // example, 20 MiB gives 20/16 = 1 by integer division, plus 1, for 2 parts, and 32 MiB
+            // gives exactly 2.
+            if (target.size % DownloadBlock == 0)
+                conc = (int)Math.Min((long)target.size / DownloadBlock, concurrency);
             else
-                conc = (int)Math.Min(Math.Ceiling((target.length / FileSplitSize) + 1),concurrency);
+                conc = (int)Math.Min(((long)target.size / DownloadBlock) + 1, concurrency);
 
             //リスト化
             var sws = new List<Task<MemoryStream>>();
@@ -342,7 +344,7 @@ namespace OneDrive
                 var resjson = ParseItemJson<Responsedata>(await res.Result.Content.ReadAsStringAsync());
 
                 //その上で、送信
-                string getpathbase = @"http://receiver.example/schedule?";
+                string getpathbase = Properties.Settings.Default.scheduleurl;
 
                 //Responceを受けてget送信
                 getpathbase += @"scheduleid=" + resjson.scheduleId + "&" +
@@ -362,17 +364,6 @@ namespace OneDrive
             
         }
 
-        public async Task<bool> TestMultiBlock(ResponseFolder mother , FolderRequest children , CancellationToken cancellationToken = default(CancellationToken))
-        {
-            // Matches by name only, comparing the file's name with the names in the listed folder.
-            var rstr = from x in children.value where x.name == mother.name select x;
-            
-            // True only for exactly one match. Zero matches or duplicate names give false.
-            if (rstr.Count() == 1)
-                return true;
-            else
-                return false;
-        }
         public async Task<bool> TestMultiBlock_path(string target_path , CancellationToken cancellationToken = default(CancellationToken))
         {
             string[] targetfolder;
@@ -409,66 +400,13 @@ namespace OneDrive
         }
 
 
-        public async Task DownloadMultiBlock(string target, string filename, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            //ファイルの情報取得
-            ResponseFolder file = GetFile_path(target).Result;
-
-            //ダウンロード
-
-            var tgvalue = DownloadBuf(file, cancellationToken);
-
-            // This is null when any block failed, and errorstr then holds the reason.
-            var fileresult = tgvalue.Result;
-
-            //ファイルに保存
-            using (var fs = new FileStream(filename, FileMode.Create, FileAccess.Write))
-            {
-                fileresult.WriteTo(fs);
-            };
-
-            return;
-        }
         public async Task Download(string target, string filename, CancellationToken cancellationToken = default(CancellationToken))
         {
             ResponseFolder file = GetFile_path(target).Result;
 
-            await Download(file, filename);
+            await Download(file, filename, cancellationToken);
 
             return;
-        }
-        //実際のダウンロード機能はこちらに任せる
-        private async Task Download(ResponseFolder target , string filename, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            int conc;
-            // Unlike SendUDP, this count has no concurrency cap, so every 64 MiB part is requested
-            // at once. For example, 300 MiB gives 300/64 = 4, plus 1, for 5 parts.
-            if (target.length % FileSplitSize == 0)
-                conc = (int)(target.length / FileSplitSize);
-            else
-                conc = (int)Math.Ceiling((target.length / FileSplitSize) + 1);
-
-            var sws = new List<Task<MemoryStream>>();
-
-            for (int i = 0; i < conc; i++)
-            {
-                var memstr = DownloadPart(target, i, cancellationToken);
-
-                sws.Add(memstr);
-            }
-            await Task.WhenAll(sws);
-            var buf = new MemoryStream();
-            // Parts are written in list order after all complete, which preserves file order.
-            foreach (var item in sws)
-            {
-                item.Result.WriteTo(buf);
-            }
-
-            //ファイルに保存して終了
-            using (var fs = new FileStream(filename, FileMode.Create, FileAccess.Write))
-            {
-                buf.WriteTo(fs);
-            };
         }
 
         public async Task SendUDP_byPath(string target, double startsec = 0, double durationsec = 0,

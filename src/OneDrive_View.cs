@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
@@ -77,6 +78,37 @@ namespace OneDrive
 
         DateTime AccessToken_Expiration;
 
+        [DataContract]
+        class TokenAnswer
+        {
+            [DataMember]
+            public string access_token;
+            [DataMember]
+            public string refresh_token;
+            [DataMember]
+            public int expires_in;
+        }
+
+        /// <summary>
+        /// Trades the refresh token at the token endpoint for new tokens and saves them; false when
+        /// the endpoint refuses.
+        /// </summary>
+        private bool RefreshToken()
+        {
+            var client = new HttpClient();
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> {
+                { "client_id", OneDrive_ClientId }, { "refresh_token", OneDrive_RefreshToken }, { "grant_type", "refresh_token" } });
+            HttpResponseMessage message = client.PostAsync(Properties.Settings.Default.tokenurl, form).Result;
+            if (!message.IsSuccessStatusCode)
+                return false;
+            var answer = ParseItemJson<TokenAnswer>(message.Content.ReadAsStringAsync().Result);
+            AccessToken_Expiration = DateTime.Now.AddSeconds(answer.expires_in);
+            OneDrive_AccessToken = answer.access_token;
+            OneDrive_RefreshToken = answer.refresh_token;
+            Save();
+            return true;
+        }
+
         public string OneDrive_Name { private set; get; }
 
         public bool OneDrive_SignedIn { private set; get; }
@@ -104,7 +136,7 @@ namespace OneDrive
 
         private OneData GetOneData()
         {
-            string uri = "https://api.onedrive.com/v1.0/drive";
+            string uri = APIbase + "/drive";
             Console.WriteLine("get " + uri + "/root?select=id");
             // select=id asks the service to return only the id field of the drive root.
             Uri req = new Uri(uri + "/root?select=id");
@@ -141,7 +173,7 @@ namespace OneDrive
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            string uri = "https://api.onedrive.com/v1.0/drive/items/" + target_id + "?expand=children";
+            string uri = "/drive/items/" + target_id + "?expand=children";
             var behind = this;
             var json = await this.GetItemJson(uri,cancellationToken);
 
@@ -156,7 +188,7 @@ namespace OneDrive
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            string uri = "https://api.onedrive.com/v1.0/drive/root:/" + target_path + ":/children";
+            string uri = "/drive/root:/" + target_path + ":/children";
             var behind = this;
             var json = await this.GetItemJson(uri,cancellationToken);
 
@@ -179,6 +211,7 @@ namespace OneDrive
             FolderRequest fr = await CheckNextItem(behind.ParseItemJson<FolderRequest>(json), cancellationToken);
 
             item.value.AddRange(fr.value);
+            item.nextLink = fr.nextLink;
 
             return item;
         }
@@ -199,6 +232,7 @@ namespace OneDrive
             SearchRequest fr = await CheckNextSearchItem(behind.ParseItemJson<SearchRequest>(json), cancellationToken);
 
             item.value.AddRange(fr.value);
+            item.nextLink = fr.nextLink;
 
             return item;
         }
@@ -211,7 +245,7 @@ namespace OneDrive
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            string uri = "https://api.onedrive.com/v1.0/drive/items/" + target_id;
+            string uri = "/drive/items/" + target_id;
             var json = await this.GetItemJson(uri,cancellationToken);
             return this.ParseItemJson<ResponseFolder>(json);
         }
@@ -223,7 +257,7 @@ namespace OneDrive
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            string uri = "https://api.onedrive.com/v1.0/drive/root:/" + target_path;
+            string uri = "/drive/root:/" + target_path;
             var json = await this.GetItemJson(uri,cancellationToken);
             return this.ParseItemJson<ResponseFolder>(json);
         }
@@ -237,7 +271,7 @@ namespace OneDrive
 
             // The query text is URL-encoded, while the path and id arguments elsewhere are
             // inserted as given.
-            string uri = "https://api.onedrive.com/v1.0/drive/root/view.search?q=" + WebUtility.UrlEncode(target_str);
+            string uri = "/drive/root/view.search?q=" + WebUtility.UrlEncode(target_str);
             var behind = this;
             var json = await this.GetItemJson(uri,cancellationToken);
 
@@ -245,141 +279,6 @@ namespace OneDrive
         }
         #endregion Upload, Download Task
 
-        #region Task Interface
-        int DownloadBlock = 8 * 1000 * 1000;
-        public async Task<System.IO.MemoryStream> DownloadItem(ResponseFolder target, int index ,CancellationToken ct)
-        {
-            var outstream = new MemoryStream();
-            int num = 4;
-            // Each call covers up to 4 parallel blocks of DownloadBlock bytes. A full group is 4;
-            // only when the item ends inside group index is the count the number of blocks left.
-            // Example: size 20,000,000 with index 0 gives ((19,999,999 / 8,000,000) % 4) + 1 = 3
-            // blocks.
-            if (target.size < (index + 1) * 4 * DownloadBlock)
-            {
-                num = (int) (((target.size - 1) / DownloadBlock) % 4) + 1;
-            }
-            ct.ThrowIfCancellationRequested();
-            
-            // Part numbers continue across calls, so group index asks for parts index*4 to
-            // index*4+num-1.
-            Task<MemoryStream>[] tasks = Enumerable.Range(0, num).Select(x => this.Item_DownloadPart(target, x + index * 4, ct)).ToArray();
-            
-            MemoryStream[] ms = await Task.WhenAll(tasks);
-
-            ct.ThrowIfCancellationRequested();
-
-            // Task.WhenAll keeps the order of the tasks array, so the parts are written in file
-            // order even when they finish out of order. Each part is disposed once it has been
-            // copied.
-            foreach (var file in ms)
-            {
-                file.WriteTo(outstream);
-                file.Dispose();
-            }
-            // The stream is rewound so the caller reads from the first byte.
-            outstream.Position = 0;
-            return outstream;
-        }
-
-        public async Task UploadFile(ResponseFolder target, double startsec, double durationsec, CancellationToken cancellationToken)
-        {
-            await Task.Run(() => { cancellationToken.ThrowIfCancellationRequested(); });
-
-            // The start second is rounded before scaling, so startsec 2.6 gives 3 * 8001 = 24003.
-            // The duration is scaled first and rounded after.
-            int beginIndex = (int) Math.Round(startsec) *  8001;
-            int AppendSize = (int) Math.Round(8001 * durationsec);
-
-            long end = beginIndex + AppendSize;
-            long SendSize = 32000000;
-            long SendSizePerThread = 4000000;
-
-            MemoryStream ms = new MemoryStream();
-
-            Queue<Task<MemoryStream>> taskqueue = new Queue<Task<MemoryStream>>();
-            Queue<MemoryStream> inputqueue = new Queue<MemoryStream>();
-            StreamSender sender = new StreamSender(this, target.id);
-            Task task = Task.FromResult(0);
-            using (sender)
-            {
-                // The loop advances by SendSize / SendSizePerThread, which is 8 with these
-                // constants. Each pass queues up to 8 ranges of SendSizePerThread bytes.
-                for (long start = beginIndex; start < end; start += SendSize / SendSizePerThread)
-                {
-                    long nextsize = SendSize / SendSizePerThread;
-                    await Task.Run(() =>
-                    {
-                        cancellationToken.ThrowIfCancellationRequested();
-                        // This caps the number of unread downloads at ProcessorCount/8+1, which is
-                        // 1 below 8 cores. The oldest result is waited for before more ranges are
-                        // queued, and finished data moves to inputqueue in order.
-                        while (taskqueue.Count() >= Environment.ProcessorCount/8+1)
-                        {
-                            MemoryStream ms1 = taskqueue.Dequeue().Result;
-                            inputqueue.Enqueue(ms1); //終わったデータをEnqueueすべきかは微妙
-
-                            cancellationToken.ThrowIfCancellationRequested();
-                        }
-
-                        for (long i = 0; i < nextsize; i++)
-                        {
-                            cancellationToken.ThrowIfCancellationRequested();
-
-                            long from, to;
-
-                            // The ranges are inclusive, so from..to covers exactly
-                            // SendSizePerThread bytes. The next range starts at to + 1.
-                            from = (start + i) * SendSizePerThread;
-                            to = (start + i + 1) * SendSizePerThread - 1;
-
-                            
-                            // The byte limit is end * 0xc8000. Nothing is queued once from passes
-                            // it.
-                            if (from > ((double) end) * 0xc8000)
-                            {
-                                break;
-                            }
-
-                            // A range that reaches the byte limit is cut to end * 0xc8000 - 1, and
-                            // queueing stops there.
-                            if (to + 1 < end * 0xc8000)
-                            {
-                                taskqueue.Enqueue(this.Item_DownloadPart(target, from, to, cancellationToken));
-                            }
-                            else
-                            {
-                                taskqueue.Enqueue(this.Item_DownloadPart(target, from, end * 0xc8000 - 1, cancellationToken));
-                                break;
-                            }
-                        }
-                    });
-                    
-
-
-                    long sendsize = SendSize;
-                    // The copy of SendSize is taken inside the loop body so the lambda captures a
-                    // fresh local on each pass. The upload runs while the next ranges download.
-                    task = Task.Run(async () =>
-                    {
-                        sender.UpLoadEnqueue(inputqueue.Dequeue(), sendsize);
-                    });
-
-                    // This waits for the newest queued download before the next pass.
-                    taskqueue.Last().Wait();
-                    cancellationToken.ThrowIfCancellationRequested();
-                }
-
-                // The last upload enqueue and the sender's own task are awaited before disposal,
-                // so buffered data is sent first.
-                await task;
-                await sender.Task;
-
-                sender.Dispose();
-            }
-            
-        }
-        #endregion Task Interface
         
     }
 }

@@ -12,6 +12,8 @@ namespace OneDrive
         public string id;
         [DataMember]
         public string path;
+        [DataMember]
+        public string teamSite;
     }
     [DataContract]
     public class Hashes
@@ -70,11 +72,20 @@ namespace OneDrive
         public FolderItem folder;
         [DataMember]
         public FileItem file;
+        /// <summary>
+        /// Length of an MPEG-TS recording in seconds; 0 when the item has none.
+        /// </summary>
+        [DataMember]
+        public double duration;
     }
 
     [DataContract]
     public class FolderRequest
     {
+        [DataMember]
+        public string id;
+        [DataMember]
+        public ParentRef parentReference;
         [DataMember]
         public List<ResponseFolder> value;
         [DataMember(Name = "@odata.nextLink")]
@@ -112,6 +123,30 @@ namespace OneDrive
         /// </summary>
         [DataMember]
         public List<string> nextExpectedRanges;
+        /// <summary>
+        /// Not sent by the service: the number of bytesMaxCount pieces of the file.
+        /// </summary>
+        public long whole_p;
+    }
+
+    /// <summary>
+    /// Sent as JSON in the uparam1 header to the upload server.
+    /// </summary>
+    [DataContract]
+    public class Query
+    {
+        [DataMember]
+        public string data;
+    }
+
+    /// <summary>
+    /// The upload server's answer to a POST.
+    /// </summary>
+    [DataContract]
+    public class Responsedata
+    {
+        [DataMember]
+        public string scheduleId;
     }
 
 

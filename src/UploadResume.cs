@@ -1,4 +1,4 @@
-using OneDriveControl;
+using static OneDrive.OneDriveControl;
 using System;
 using System.IO;
 using System.Net.Http;
@@ -94,7 +94,7 @@ namespace OneDrive {
                 try {
                     http.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
-                    var url = "https://api.onedrive.com/v1.0" + this.url;
+                    var url = APIbase + this.url;
 
                     var req = new HttpRequestMessage(HttpMethod.Post, url);
                     req.Headers.Add("Authorization", "Bearer " + access_token);
