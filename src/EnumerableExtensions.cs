@@ -25,21 +25,25 @@ namespace OneDrive {
                 int exceptionCount = 0;
                 var tasks = new List<Task>();
                 foreach (T item in source) {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    await semaphore.WaitAsync(cancellationToken).ConfigureAwait(configureAwait);
                     // Items already started keep running; only new items are held back once a
-                    // failure has been counted.
+                    // failure has been counted. The count is read once a slot is free, after the
+                    // failing item has counted itself.
                     if (exceptionCount > 0) {
                         break;
                     }
-                    cancellationToken.ThrowIfCancellationRequested();
-                    await semaphore.WaitAsync(cancellationToken).ConfigureAwait(configureAwait);
                     var task = action(item);
                     if (throwIfFaulted == null) {
-                        // The slot is released before the fault is rethrown, so a failing item
-                        // never blocks the items waiting for a slot.
+                        // A failure is counted before its slot is released, and the slot is
+                        // released before the fault is rethrown, so a failing item never blocks
+                        // the items waiting for a slot.
                         throwIfFaulted = t => {
-                            semaphore.Release();
                             if (t.IsFaulted) {
                                 Interlocked.Increment(ref exceptionCount);
+                            }
+                            semaphore.Release();
+                            if (t.IsFaulted) {
                                 throw t.Exception;
                             }
                         };

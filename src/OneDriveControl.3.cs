@@ -39,9 +39,13 @@ namespace OneDrive
 						if (string.IsNullOrEmpty(errorstr))
 						{
 							// Blocks finish in any order, so each one seeks to its own offset
-							// before writing.
-							destination.Seek((long)x * DownloadBlock, SeekOrigin.Begin);
-							bufferstream.WriteTo(destination);
+							// before writing, under a lock so no other block moves the position
+							// in between.
+							lock (destination)
+							{
+								destination.Seek((long)x * DownloadBlock, SeekOrigin.Begin);
+								bufferstream.WriteTo(destination);
+							}
 						}
 					}
 				}, 10, cancellationToken, false);

@@ -14,7 +14,7 @@ namespace OneDrive
     public partial class OneDriveControl
     {
         /// <summary>
-        /// Downloads the target in FileSplitSize parts, keeps later parts downloading ahead, and
+        /// Downloads the target in DownloadBlock parts, keeps later parts downloading ahead, and
         /// passes each part in order to one StreamSender limited to durationsec.
         /// </summary>
         public async Task YieldDecrypt(ResponseFolder target, double startsec, double durationsec, CancellationToken cancellationToken)
@@ -23,8 +23,8 @@ namespace OneDrive
                 return;
 
             //サイズの大きいファイルを分割読み込みデータ送信      
-            int maxPartNo = (int)((target.size - 1) / FileSplitSize) + 1;
-            // maxPartNo rounds up: with size 10 and FileSplitSize 4 it is 3.
+            int maxPartNo = (int)((target.size - 1) / DownloadBlock) + 1;
+            // maxPartNo rounds up: with size 10 and DownloadBlock 4 it is 3.
             int PartNo = 0;
 
             //queueには取得タスクを積む機能のみあり
@@ -40,7 +40,7 @@ namespace OneDrive
             sender.SendDuration = TimeSpan.FromSeconds((double)durationsec);
 
             // The seek point is the byte rate times startsec. With 1000 bytes per second and 2.5
-            // s, that is 2500 bytes; with FileSplitSize 1000, this gives part 2 at offset 500.
+            // s, that is 2500 bytes; with DownloadBlock 1000, this gives part 2 at offset 500.
             if (startsec > 0)
             {
                 long oneSecByte = 0;
@@ -63,10 +63,10 @@ namespace OneDrive
                 long restSeekBytes = (long)((double)oneSecByte * startsec);
 
                 //どのファイルからさ？
-                PartNo = (int)(restSeekBytes / FileSplitSize);
+                PartNo = (int)(restSeekBytes / DownloadBlock);
 
                 //どの位置？
-                runBytes = restSeekBytes % FileSplitSize;
+                runBytes = restSeekBytes % DownloadBlock;
             }
 
 
@@ -83,6 +83,19 @@ namespace OneDrive
             //次のファイルを考慮しないとファイルまるごとの読み込みがあるため、キューは2つ先まで
             //キューは2つ以上を保持するようにして、取りこぼしがないようにしている
             bool FirstSended = false;
+            // Only the first part sent starts at the seek offset, whichever loop sends it.
+            async Task Send(MemoryStream memstream)
+            {
+                if (!FirstSended)
+                {
+                    memstream.Position = runBytes;
+                    sender.Init();
+                    FirstSended = true;
+                }
+
+                await sender.SendPacket(memstream, false);
+            }
+
             while (++PartNo < maxPartNo)
             {
                 // The oldest download is awaited only once two are pending, so up to two parts
@@ -99,30 +112,25 @@ namespace OneDrive
 
                 MemoryStream memstream = handelQueue.Dequeue();
 
-                // Only the first part sent starts at the seek offset.
-                if (!FirstSended)
-                {
-                    memstream.Position = runBytes;
-                    sender.Init();
-                    FirstSended = true;
-                }
-
                 if (memstream == null) continue;
 
-                await sender.SendPacket(memstream, false);
+                await Send(memstream);
             }
 
             // Parts still downloading are sent in their original order.
             while (queue.Count > 0)
             {
                 handelQueue.Enqueue(await queue.Dequeue());
-                await sender.SendPacket(handelQueue.Dequeue(), false);
+                await Send(handelQueue.Dequeue());
             }
 
             while (handelQueue.Count > 0)
             {
-                await sender.SendPacket(handelQueue.Dequeue(), false);
+                await Send(handelQueue.Dequeue());
             }
+
+            // The file's last bytes, short of a whole datagram, are held in the sender until now.
+            await sender.SendRest();
 
             //システムに送信などはなし。ダウンロードし終えて排水されたら終了
         }

@@ -136,10 +136,11 @@ namespace OneDrive
                     {
                         ct.ThrowIfCancellationRequested();
 
-                        if (datalen < packetlen)
+                        // A tail short of a whole datagram is kept after the one already held.
+                        if (datalen < packetlen - packet_last)
                         {
-                            data.Read(packet, 0, (int)datalen);
-                            packet_last = (int)datalen;
+                            data.Read(packet, packet_last, (int)datalen);
+                            packet_last += (int)datalen;
                             break;
                         }
                         else
@@ -199,6 +200,21 @@ namespace OneDrive
         }
 
         public TimeSpan SendDuration = TimeSpan.FromSeconds(0);
+
+        /// <summary>
+        /// Sends the bytes that SendPacket holds back, short of a whole datagram, at the end of the
+        /// data.
+        /// </summary>
+        public async Task SendRest()
+        {
+            if (packet_last == 0)
+                return;
+            using (UdpClient us = new UdpClient())
+            {
+                await us.SendAsync(packet, packet_last, Config.SendToHost, Config.SentToPort);
+            }
+            packet_last = 0;
+        }
 
         public async Task SendProcess(Stream destination)
         {
