@@ -32,7 +32,6 @@ namespace OneDrive
 		public async Task DecryptStream(Stream outStream, Stream buf)
 		{
 			var writtenTasks = new Queue<Task>();
-			var tempBuf = new byte[decryptor.OutputBlockSize];
 			buf.Position = 0;
 
 			while (buf.Position < buf.Length)
@@ -42,6 +41,8 @@ namespace OneDrive
 				// and 48 bytes of input, two blocks are written and the third stays held.
 				if (InternalBuffer != null)
 				{
+					// Each pending write keeps a buffer of its own.
+					var tempBuf = new byte[decryptor.OutputBlockSize];
 					int count = decryptor.TransformBlock(InternalBuffer, 0, InternalBuffer.Length, tempBuf, 0);
 					hasher.TransformBlock(tempBuf, 0, count, tempBuf, 0);
 					writtenTasks.Enqueue(outStream.WriteAsync(tempBuf, 0, count, ct));

@@ -393,7 +393,8 @@ namespace OneDrive
                     arrayTask[x] = Task.Run(async () =>
                     {
                         bool ret = false;
-                        for (int i = x; i < _FileInfo.Length; i += 10)
+                        // Worker x copies the 2 MiB pieces x, x+10, x+20 and so on.
+                        for (long i = x * 0x200000L; i < _FileInfo.Length; i += 10 * 0x200000L)
                         {
                             using (FileStream sourceStream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan))
                             {

@@ -122,7 +122,9 @@ namespace OneDrive
 			}
 			int concurrency = 10;
 			folder.value.RemoveAll(x => x.name == "0000");
-			using (var destination = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read, 524288, true))
+			// Opened for synchronous I/O: the writes that DecryptStreamWriter leaves pending then run
+			// one after another, in order.
+			using (var destination = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read, 524288, false))
 			{
 				var dest = new DecryptStreamWriter(decryptor, sha, cancellationToken);
 				Task writetask = null;

@@ -255,7 +255,7 @@ namespace Stubs
                 answer = json;
                 return 200;
             }
-            if (method == "GET" && suffix == "/children" && item.Content == null)
+            if (method == "GET" && suffix == "/children")
             {
                 answer = Page(new JObject(), item.Children, query, "/drive/items/" + item.Id + "/children?", token);
                 return 200;
