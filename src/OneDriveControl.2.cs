@@ -286,9 +286,10 @@ namespace OneDrive
                                             reqcon.Dispose();
                                             var responseBody = await response.Content.ReadAsStringAsync();
                                             // A long body that contains "createdBy" is treated as
-                                            // proof that the upload finished.
+                                            // proof that the upload finished; a later answer to
+                                            // another worker does not undo that.
                                             if (responseBody.Length > 1000 && responseBody.Contains("createdBy")) ret = "successPart_upload";
-                                            else ret = "failurePart_upload";
+                                            else if (ret != "successPart_upload") ret = "failurePart_upload";
                                             // The Authorization header is cleared after each send
                                             // so that a header set elsewhere is not carried over
                                             // into later requests.
