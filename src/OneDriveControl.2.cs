@@ -365,6 +365,8 @@ namespace OneDrive
             }
             FileInfo _FileInfo = new FileInfo(sourcePath);
             long filesize = _FileInfo.Length;
+            // The folder is made first: the ledger of IsEnouphSize lives in it.
+            if (!Directory.Exists(destinationPath)) Directory.CreateDirectory(destinationPath);
             if (!IsEnouphSize(filesize, destinationPath))
             {
                 return 2;
@@ -372,7 +374,6 @@ namespace OneDrive
 
             string saveName = ChangeFilenameOneDrive(_FileInfo.Name);
 
-            if (!Directory.Exists(destinationPath)) Directory.CreateDirectory(destinationPath);
             // Creates or truncates the target and writes 1024 zero bytes first, so the workers can
             // later open it with FileMode.Open. FileShare.Write lets them write to it at the same
             // time.
