@@ -23,7 +23,7 @@ namespace OneDrive.Tests
         public const string Token = "test-token";
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "odv-tests-" + Guid.NewGuid().ToString("N"));
         public readonly string Url;
-        public readonly byte[] Recording = Ts.Build(12, 100);
+        public readonly byte[] Recording = Ts.Build(12, 110);
         readonly StubServer server;
 
         public StubFixture()
