@@ -93,9 +93,14 @@ namespace GmaLib
 
     public static class Utility
     {
-        /// <summary>Puts value on the clipboard under the format name, from an STA thread.</summary>
+        /// <summary>
+        /// Puts value on the clipboard under the format name, from an STA thread; a null value
+        /// leaves the clipboard as it is.
+        /// </summary>
         public static void SetClipboard(string name, object value)
         {
+            if (value == null)
+                return;
             var thread = new Thread(() => Clipboard.SetData(name, value));
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
