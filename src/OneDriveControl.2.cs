@@ -37,6 +37,8 @@ namespace OneDrive
                 HttpResponseMessage response = null;
                 for (int i = 0; i < MaxRetries; i++)
                 {
+                    // A failed response is released before the request is sent again.
+                    response?.Dispose();
                     response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
                     if (response.IsSuccessStatusCode || response.StatusCode == HttpStatusCode.Unauthorized)
                     {
@@ -69,17 +71,15 @@ namespace OneDrive
             int client_eCount = BitConverter.ToInt32(mkv1_3, 0);
             // For example, header bytes 05 00 00 2A give 0x2A000005, and masking leaves 5.
             client_eCount &= 0xffffff;
-            await Task.Run(async () =>
+            // Every block's download is awaited, and a failure reaches the caller.
+            await Task.WhenAll(Enumerable.Range(0, client_eCount).Select(async x =>
             {
-                Parallel.For(0, client_eCount, async x =>
-                {
-                    MemoryStream ret0 = new MemoryStream();
-                    ret0 = await DownloadItem(target_folder, x, cancellationToken);
-                    // The lock serialises appends to the shared stream because blocks arrive from
-                    // parallel workers.
-                    lock (ret) ret0.WriteTo(ret);
-                });
-            });
+                MemoryStream ret0 = new MemoryStream();
+                ret0 = await DownloadItem(target_folder, x, cancellationToken);
+                // The lock serialises appends to the shared stream because blocks arrive from
+                // parallel workers.
+                lock (ret) ret0.WriteTo(ret);
+            }));
         }
 
         /// <summary>
@@ -110,8 +110,8 @@ namespace OneDrive
             if (filesize > obestMegaSize) return false;
             bool ret = false;
             // The ledger is opened with FileShare.None, so concurrent callers fail to open it and
-            // end up in the catch. Every failure retries at once with no delay or limit until the
-            // file is obtained.
+            // end up in the catch. Only that failure, a plain IOException, is retried until the
+            // file is obtained; any other error reaches the caller.
             while (true)
             {
                 try
@@ -144,7 +144,7 @@ namespace OneDrive
                     }
                     ret = true;
                 }
-                catch
+                catch (IOException e) when (e.GetType() == typeof(IOException))
                 {
                     continue;
                 }
@@ -155,7 +155,7 @@ namespace OneDrive
 
         /// <summary>
         /// Releases a reservation made by IsEnouphSize. It uses the same ledger and the same
-        /// unbounded retry on a locked file. Nothing here stops the total from going below zero.
+        /// retry on a locked file. Nothing here stops the total from going below zero.
         /// </summary>
         private void DeleteSize(long filesize, string destinationPath)
         {
@@ -181,7 +181,7 @@ namespace OneDrive
                         }
                     }
                 }
-                catch
+                catch (IOException e) when (e.GetType() == typeof(IOException))
                 {
                     continue;
                 }
@@ -287,13 +287,21 @@ namespace OneDrive
                                             var responseBody = await response.Content.ReadAsStringAsync();
                                             // A long body that contains "createdBy" is treated as
                                             // proof that the upload finished; a later answer to
-                                            // another worker does not undo that.
-                                            if (responseBody.Length > 1000 && responseBody.Contains("createdBy")) ret = "successPart_upload";
-                                            else if (ret != "successPart_upload") ret = "failurePart_upload";
+                                            // another worker does not undo that, as the workers
+                                            // set ret one at a time.
+                                            lock (arrayTask)
+                                            {
+                                                if (responseBody.Length > 1000 && responseBody.Contains("createdBy")) ret = "successPart_upload";
+                                                else if (ret != "successPart_upload") ret = "failurePart_upload";
+                                            }
                                             // The Authorization header is cleared after each send
                                             // so that a header set elsewhere is not carried over
                                             // into later requests.
                                             httpClient.DefaultRequestHeaders.Remove("Authorization");
+                                            // A piece the server took is done; the worker goes on
+                                            // to its next one.
+                                            if (response.IsSuccessStatusCode)
+                                                break;
                                         }
                                         if (block <= _FileInfo.Length)
                                         {
@@ -340,7 +348,7 @@ namespace OneDrive
                 + DateTime.FromFileTimeUtc(date_h16 * 10000).ToString("yyyy-MM-ddTHH:mm:ss.fffZ") + "\"}}}";
             using (var client = new HttpClient())
             {
-                var request = new HttpRequestMessage(HttpMethod.Post, APIbase + "/drives/" + driveId + "/items/" + folderId + ":/" + name + ":/upload.createSession");
+                var request = new HttpRequestMessage(HttpMethod.Post, APIbase + "/drives/" + driveId + "/items/" + folderId + ":/" + Uri.EscapeDataString(name) + ":/upload.createSession");
                 request.Headers.Add("Authorization", "Bearer " + access_token);
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
                 using (var response = await client.SendAsync(request, cancellationToken))

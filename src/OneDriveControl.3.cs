@@ -170,7 +170,7 @@ namespace OneDrive
 		public async Task<string> SaveToOneDrive(string target_path, string filename,Stream uploadcontent)
 		{
 			
-			string resume_url = await new UploadResume( uploadcontent, filename, "/drive/root:" + target_path + "/" + filename + ":/upload.createSession").Upload();
+			string resume_url = await new UploadResume( uploadcontent, filename, "/drive/root:" + target_path + "/" + Uri.EscapeDataString(filename) + ":/upload.createSession").Upload();
 			return resume_url;
 		}
 	}

@@ -68,18 +68,19 @@ namespace OneDrive
 
 		public async Task<string> UploadFileByPath( Stream uploadcontent, string filename, string target_path, CancellationToken ct )
 		{
-			// target_path and filename are concatenated unescaped into the URL.
-			return await this.UploadContent_Simple( uploadcontent, "/drive/root:" + target_path + "/" + filename + ":/content", ct );
+			// target_path is concatenated unescaped into the URL; filename is escaped, so a '#' or '%'
+			// stays part of the name.
+			return await this.UploadContent_Simple( uploadcontent, "/drive/root:" + target_path + "/" + Uri.EscapeDataString( filename ) + ":/content", ct );
 		}
 
 		public async Task<string> UploadFile( Stream uploadcontent, string filename, string target_id, CancellationToken ct )
 		{
-			return await this.UploadContent_Simple( uploadcontent, "/drive/items/" + target_id + "/children/" + filename + "/content", ct );
+			return await this.UploadContent_Simple( uploadcontent, "/drive/items/" + target_id + "/children/" + Uri.EscapeDataString( filename ) + "/content", ct );
 		}
 
 		async Task<string> UploadFile_Resume( Stream uploadcontent, string filename, string target_id )
 		{
-			var ur = new UploadResume( uploadcontent, filename, @"/drive/items/" + target_id + @":/" + filename + @":/upload.createSession" );
+			var ur = new UploadResume( uploadcontent, filename, @"/drive/items/" + target_id + @":/" + Uri.EscapeDataString( filename ) + @":/upload.createSession" );
 			return await ur.Upload();
 		}
 
@@ -93,10 +94,12 @@ namespace OneDrive
 			string outtext = "";
 			ct.ThrowIfCancellationRequested();
 
+			bool signedin = false;
 			if( string.IsNullOrEmpty( this.access_token ) )
 			{
 				var loginliveid = new LoginLiveID();
 				this.access_token = await loginliveid.Login( ct );
+				signedin = true;
 			}
 
 			// A new client per call, wrapped in RetryHandler, so each request gets its own retry
@@ -115,14 +118,15 @@ namespace OneDrive
 						getstr = APIbase + target_url;
 						// Appends with '&' when the path already has a query, e.g.
 						// "/drive/root/view.search?q=a" becomes "...?q=a&access_token=...".
-						getstr = getstr + (getstr.Contains( '?' ) ? "&" : "?") + "access_token=" + Uri.EscapeUriString( this.access_token );
+						getstr = getstr + (getstr.Contains( '?' ) ? "&" : "?") + "access_token=" + Uri.EscapeDataString( this.access_token );
 					}
 
 					using( var res = await http.GetAsync( getstr, ct ) )
 					{
-						// A 401 clears the token so the recursive call logs in again. Nothing
-						// limits the depth, so each further 401 repeats the login and request.
-						if( res.StatusCode == System.Net.HttpStatusCode.Unauthorized )
+						// A 401 clears the token so the recursive call logs in again. A 401 to a
+						// token this call has just signed in for is an error, so the login and
+						// request are repeated once at most.
+						if( res.StatusCode == System.Net.HttpStatusCode.Unauthorized && !signedin )
 						{
 							this.access_token = "";
 							this.errorstr = "Authorized...";
@@ -151,10 +155,13 @@ namespace OneDrive
 		private async Task<string> UploadContent_Simple( Stream uploadcontent, string target_url, CancellationToken ct )
 		{
 			string outtext = "";
+			long position = uploadcontent.Position;
+			bool signedin = false;
 			if( string.IsNullOrEmpty( this.access_token ) )
 			{
 				var loginliveid = new LoginLiveID();
 				this.access_token = await loginliveid.Login( ct );
+				signedin = true;
 			}
 
 			using( var http = new HttpClient( new RetryHandler( new HttpClientHandler() ) ) )
@@ -169,17 +176,18 @@ namespace OneDrive
 						else
 						{
 							getstr = APIbase + target_url;
-							getstr = getstr + (getstr.Contains( '?' ) ? "&" : "?") + "access_token=" + Uri.EscapeUriString( this.access_token );
+							getstr = getstr + (getstr.Contains( '?' ) ? "&" : "?") + "access_token=" + Uri.EscapeDataString( this.access_token );
 						}
 
 						using( var res = await http.PutAsync( getstr, content ) )
 						{
-							if( res.StatusCode == System.Net.HttpStatusCode.Unauthorized )
+							if( res.StatusCode == System.Net.HttpStatusCode.Unauthorized && !signedin )
 							{
 								this.access_token = "";
 								this.errorstr = "Authorized...";
 								// The retry reuses uploadcontent, which the outer StreamContent
-								// has already read from and will dispose when this call returns.
+								// has already read from: it is sent again from where it began.
+								uploadcontent.Position = position;
 								return await this.UploadContent_Simple( uploadcontent, target_url, ct );
 							}
 

@@ -27,10 +27,13 @@ namespace OneDrive
 			// prompt.
 			ct.ThrowIfCancellationRequested();
 
+			long position = uploadcontent.Position;
+			bool signedin = false;
 			if (string.IsNullOrEmpty(access_token))					// 未ログイン
 			{
 				var login = new LoginLiveID();
 				access_token = await login.Login(ct);		// アクセス トークンを取得する
+				signedin = true;
 			}
 
 			using (HttpClient hc = new HttpClient(new RetryHandler(new HttpClientHandler())))
@@ -46,15 +49,18 @@ namespace OneDrive
 					string url = APIbase + Uri.EscapeUriString(target_url);		// target_urlは、結局ここで使用する
 					// Here the token goes in the query string, while CreateFolder and MoveItem
 					// send it as a Bearer header.
-					url = url + "?access_token=" + Uri.EscapeUriString(access_token);
+					url = url + "?access_token=" + Uri.EscapeDataString(access_token);
 
 					using (System.Net.Http.HttpResponseMessage response = await hc.PutAsync(url, body, ct))
 					{
-						if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)		// Unauthorized
+						// Unauthorized; a token this call has just signed in for is not tried again.
+						if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !signedin)
 						{
 							// Clearing the token makes the next sign-in check request a new one.
 							access_token = "";
 							errorstr = "Authorized...";
+							// The body is sent again from where it began.
+							uploadcontent.Position = position;
 							return await UploadContent_Simple(uploadcontent, target_url, ct);
 						}
 						else
@@ -108,10 +114,12 @@ namespace OneDrive
 
 			using (var client = new HttpClient())
 			{
+				bool signedin = false;
 				if (string.IsNullOrEmpty(access_token))					// 未ログイン
 				{
 					var login = new LoginLiveID();
 					access_token = await login.Login();		// アクセス トークンを取得する
+					signedin = true;
 				}
 
 				try
@@ -121,21 +129,22 @@ namespace OneDrive
 					HttpRequestMessage requestMessage = new HttpRequestMessage(HttpMethod.Post, APIurl);
 					requestMessage.Headers.Add("Authorization", "Bearer " + access_token);
 
-					// The name is inserted into the JSON text without any escaping.
-					var json = "{ \"name\": \"" + newFoldername + "\", \"folder\": { } }";
+					// The name is written as a JSON string, so a quote or backslash stays in the name.
+					var json = "{ \"name\": " + JsonSerialize(newFoldername) + ", \"folder\": { } }";
 					var content = new StringContent(json, Encoding.UTF8, "application/json");
 					content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json");
 					requestMessage.Content = content;
 
 					using (HttpResponseMessage response = await client.SendAsync(requestMessage, ct))
 					{
-						if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)		// Unauthorized
+						// Unauthorized; a token this call has just signed in for is not tried again.
+						if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !signedin)
 						{
 							// The retry below sees an empty token and signs in again before it
 							// resends.
 							access_token = "";
 							errorstr = "Authorized...";
-							return await CreateFolder(target_url, newFoldername, default(CancellationToken));
+							return await CreateFolder(target_url, newFoldername, ct);
 						}
 						else
 						{
@@ -167,7 +176,7 @@ namespace OneDrive
 			// なので、移動途中でキャンセルされると「新規アイテムの作成」だけ実行されると考えられます。
 
 			// PATCH /drive/root:/folder/item でターゲットにpatch送信
-			var json = "{\"parentReference\": {\"path\": \"/drive/root:" + move_to_path + "\"}}";
+			var json = "{\"parentReference\": {\"path\": " + JsonSerialize("/drive/root:" + move_to_path) + "}}";
 			// MoveItemsByPath("/a/x.txt", "/b") sends a PATCH to "/drive/root:/a/x.txt" with a
 			// parentReference path of "/drive/root:/b".
 			string res_mvitem = await MoveItem("/drive/root:" + target_path, json, ct);				// 自身の現在地

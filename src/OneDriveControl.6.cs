@@ -26,12 +26,14 @@ namespace OneDrive
                 using (var client = new HttpClient())
                 {
 
+                bool signedin = false;
                 if (string.IsNullOrEmpty(access_token))
                 {
                     // 認証
                     var login = new LoginLiveID();
                     // Sign-in gets no cancellation token, so cancelling ct does not stop it.
                     access_token = await login.Login(default(CancellationToken));
+                    signedin = true;
                 }
 
                 try
@@ -47,14 +49,14 @@ namespace OneDrive
                     httpRequest.Content = Body;
                     using (var response = await client.SendAsync(httpRequest, ct))
                     {
-                        if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                        // A token this call has just signed in for is not tried again.
+                        if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !signedin)
                         {
                             // 残留している認証トークンを破棄して再認証する
                             this.access_token = "";
                             errorstr = "Authorized...";
-                            // The retry passes no cancellation token. The empty token forces a new
-                            // sign-in first.
-                            return await MoveItem(target_url, data, default(CancellationToken));
+                            // The empty token forces a new sign-in first.
+                            return await MoveItem(target_url, data, ct);
                         }
                         response.EnsureSuccessStatusCode();
                         // JSONの応答内容を取得
@@ -102,11 +104,13 @@ namespace OneDrive
 
                 using (var client = new HttpClient())
                 {
+                    bool signedin = false;
                     if (string.IsNullOrEmpty(access_token))
                     {
                         // 認証
                         var login = new LoginLiveID();
                         access_token = await login.Login(default(CancellationToken));
+                        signedin = true;
                     }
 
                     try
@@ -114,11 +118,12 @@ namespace OneDrive
                         string request_url = APIbase + target_url;
                         // Delete and download send the token in the query string, while MoveItem
                         // uses the Authorization header.
-                        request_url += "?access_token=" + Uri.EscapeUriString(access_token);
+                        request_url += "?access_token=" + Uri.EscapeDataString(access_token);
                         var httpRequest = new HttpRequestMessage(new HttpMethod("DELETE"), request_url);
                         using (var response = await client.SendAsync(httpRequest, ct))
                         {
-                            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                            // A token this call has just signed in for is not tried again.
+                            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !signedin)
                             {
                                 // 残留している認証トークンを破棄して再認証する
                                 this.access_token = "";
@@ -154,11 +159,13 @@ namespace OneDrive
                 var Contents = new MemoryStream();
                 ct.ThrowIfCancellationRequested();
 
+                bool signedin = false;
                 if (string.IsNullOrEmpty(access_token))
                 {
                     // 認証
                     var login = new LoginLiveID();
                     access_token = await login.Login(ct);
+                    signedin = true;
                 }
 
                 // Folders and items without a size return null, not an empty stream.
@@ -208,16 +215,17 @@ namespace OneDrive
                             client.DefaultRequestHeaders.Range = new RangeHeaderValue((long)FromByte, (long)ToByte);
 
                             string request_url = APIbase + "/drive/items/" + target.id + "/content";
-                            request_url += "?access_token=" + Uri.EscapeUriString(access_token);
+                            request_url += "?access_token=" + Uri.EscapeDataString(access_token);
 
                             var response = await client.GetAsync(request_url, HttpCompletionOption.ResponseHeadersRead, ct);
-                            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                            if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !signedin)
                             {
                                 // 残留している認証トークンを破棄して再認証する
                                 this.access_token = "";
                                 // The cleared token makes the recursive call sign in again at its
                                 // top, and that call starts a fresh 100-try loop for the same
-                                // block.
+                                // block. A token this call has just signed in for is not tried
+                                // again.
                                 return await DownloadItem(target, range, ct);
                             }
                             else

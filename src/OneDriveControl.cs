@@ -106,7 +106,7 @@ namespace OneDrive
         {
             FolderRequest folder;
 
-            var json = GetFolderJson_withId(target_id, cancellationToken).Result;
+            var json = await GetFolderJson_withId(target_id, cancellationToken);
             
             if(json != null)
                 folder = json;
@@ -139,7 +139,7 @@ namespace OneDrive
         {
             FolderRequest folder;
 
-            var json = GetFolderJson_withPath(target_path, cancellationToken).Result;
+            var json = await GetFolderJson_withPath(target_path, cancellationToken);
 
             if (json != null)
                 folder = json;
@@ -172,7 +172,7 @@ namespace OneDrive
             ResponseFolder file;
 
             //対象ファイル（情報つきのファイル）のIDを取得
-            var json = GetFileJson_withId(target_id, cancellationToken).Result;
+            var json = await GetFileJson_withId(target_id, cancellationToken);
 
             //ファイル情報のデータを読み込み
             if (json != null)
@@ -190,7 +190,7 @@ namespace OneDrive
             ResponseFolder file;
 
             //対象ファイル（情報つきのファイル）のIDを取得
-            var json = GetFileJson_withPath(target_path, cancellationToken).Result;
+            var json = await GetFileJson_withPath(target_path, cancellationToken);
 
             //ファイル情報のデータを読み込み
             if (json != null)
@@ -210,7 +210,7 @@ namespace OneDrive
         {
             SearchRequest search;
 
-            var json = GetJson_Search(target_str, cancellationToken).Result;
+            var json = await GetJson_Search(target_str, cancellationToken);
 
             if (json != null)
                 search = json;
@@ -286,13 +286,13 @@ namespace OneDrive
         {
             //送り先ファイルの数を取得
             int conc;
-            // Counts the DownloadBlock parts that DownloadPart returns, capped at concurrency. For
+            // Counts the DownloadBlock parts that DownloadPart returns, every one of them. For
             // example, 20 MiB gives 20/16 = 1 by integer division, plus 1, for 2 parts, and 32 MiB
             // gives exactly 2.
             if (target.size % DownloadBlock == 0)
-                conc = (int)Math.Min((long)target.size / DownloadBlock, concurrency);
+                conc = (int)((long)target.size / DownloadBlock);
             else
-                conc = (int)Math.Min(((long)target.size / DownloadBlock) + 1, concurrency);
+                conc = (int)(((long)target.size / DownloadBlock) + 1);
 
             //リスト化
             var sws = new List<Task<MemoryStream>>();
@@ -330,38 +330,39 @@ namespace OneDrive
             var queryjson = JsonSerialize<Query>(query);
 
 
-            var client = new HttpClient();
-            var reqm = new HttpRequestMessage(HttpMethod.Post, Properties.Settings.Default.uploadurl);
-
-            reqm.Headers.Add("uparam1", queryjson);
-            reqm.Headers.Add("uparam3", "schedulenone:000");//データを送る
-
-            reqm.Content = new ByteArrayContent(buf.ToArray());
-
-            using (var res = client.SendAsync(reqm))
+            using (var client = new HttpClient())
             {
-                // The scheduleId from this POST response is required to build the follow-up GET.
-                var resjson = ParseItemJson<Responsedata>(await res.Result.Content.ReadAsStringAsync());
+                var reqm = new HttpRequestMessage(HttpMethod.Post, Properties.Settings.Default.uploadurl);
 
-                //その上で、送信
-                string getpathbase = Properties.Settings.Default.scheduleurl;
+                reqm.Headers.Add("uparam1", queryjson);
+                reqm.Headers.Add("uparam3", "schedulenone:000");//データを送る
 
-                //Responceを受けてget送信
-                getpathbase += @"scheduleid=" + resjson.scheduleId + "&" +
-                               @"filesize=" + buf.Length + "&" +
-                               @"mode=1&posinfo=3&videowidth=640&" +
-                               @"videoheight=368&platformtype=10&platformname=cdn&platformversion=1.1.0&assetinfo=";
+                reqm.Content = new ByteArrayContent(buf.ToArray());
 
-                Console.WriteLine(resjson.scheduleId);
-
-                var reqg = new HttpRequestMessage(HttpMethod.Get, getpathbase);
-
-                using (var res2 = client.SendAsync(reqg))
+                using (var res = await client.SendAsync(reqm))
                 {
-                    string hoge = await res2.Result.Content.ReadAsStringAsync();
+                    // The scheduleId from this POST response is required to build the follow-up GET.
+                    var resjson = ParseItemJson<Responsedata>(await res.Content.ReadAsStringAsync());
+
+                    //その上で、送信
+                    string getpathbase = Properties.Settings.Default.scheduleurl;
+
+                    //Responceを受けてget送信
+                    getpathbase += @"scheduleid=" + resjson.scheduleId + "&" +
+                                   @"filesize=" + buf.Length + "&" +
+                                   @"mode=1&posinfo=3&videowidth=640&" +
+                                   @"videoheight=368&platformtype=10&platformname=cdn&platformversion=1.1.0&assetinfo=";
+
+                    Console.WriteLine(resjson.scheduleId);
+
+                    var reqg = new HttpRequestMessage(HttpMethod.Get, getpathbase);
+
+                    using (var res2 = await client.SendAsync(reqg))
+                    {
+                        string hoge = await res2.Content.ReadAsStringAsync();
+                    }
                 }
             }
-            
         }
 
         public async Task<bool> TestMultiBlock_path(string target_path , CancellationToken cancellationToken = default(CancellationToken))
@@ -382,19 +383,19 @@ namespace OneDrive
                 tgstr_path += targetfolder[i] + '/';
             }
 
-            var mother = GetFile_path(target_path).Result;
+            var mother = await GetFile_path(target_path);
 
-            var children = GetFolder_path(tgstr_path).Result;
+            var children = await GetFolder_path(tgstr_path);
 
             return await TestMultiBlock(mother , children);
         }
         public async Task<bool> TestMultiBlock_id(string target_id , CancellationToken cancellationToken = default(CancellationToken))
         {
-                var mother = GetFile_id(target_id).Result;
+                var mother = await GetFile_id(target_id);
 
                 // The parent folder is looked up by the path in parentReference, so that field
                 // must be present in the file's response.
-                var children = GetFolder_path(mother.parentReference.path).Result;
+                var children = await GetFolder_path(mother.parentReference.path);
 
             return await TestMultiBlock(mother , children);
         }
@@ -402,7 +403,7 @@ namespace OneDrive
 
         public async Task Download(string target, string filename, CancellationToken cancellationToken = default(CancellationToken))
         {
-            ResponseFolder file = GetFile_path(target).Result;
+            ResponseFolder file = await GetFile_path(target);
 
             await Download(file, filename, cancellationToken);
 
@@ -412,7 +413,7 @@ namespace OneDrive
         public async Task SendUDP_byPath(string target, double startsec = 0, double durationsec = 0,
             CancellationToken cancellationToken = default(CancellationToken))
         {
-            var file = GetFile_path(target).Result;
+            var file = await GetFile_path(target);
 
             await SendUDP(file, startsec, durationsec, cancellationToken);
         }
@@ -420,7 +421,7 @@ namespace OneDrive
         private async Task SendUDPMultiBlock(string target_id, double startsec = 0, double durationsec = 0,
             CancellationToken cancellationToken = default(CancellationToken))
         {
-            var file = GetFile_id(target_id, cancellationToken).Result;
+            var file = await GetFile_id(target_id, cancellationToken);
 
             await SendUDP(file, startsec, durationsec, cancellationToken);
 

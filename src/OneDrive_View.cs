@@ -15,9 +15,15 @@ using WebWindow;
 
 namespace OneDrive
 {
+    /// <summary>
+    /// The answer to GET /drive/root?select=id: the root's id, read as resourceid.
+    /// </summary>
+    [DataContract]
     public class OneData
     {
+        [DataMember(Name = "id")]
         public string resourceid { get; set; }
+        [DataMember]
         public string root { get; set; }
     }
 
@@ -26,13 +32,20 @@ namespace OneDrive
         #region signin
         /// <summary>
         /// Sign-in runs on a thread-pool task so the caller is not blocked by the token refresh and
-        /// root lookup.
+        /// root lookup; a failure there is left in errorstr.
         /// </summary>
         public void Init()
         {
             Task.Run(() =>
             {
-                this.thread_signin();
+                try
+                {
+                    this.thread_signin();
+                }
+                catch (Exception e)
+                {
+                    errorstr = e.ToString();
+                }
             });
         }
 
@@ -70,8 +83,8 @@ namespace OneDrive
             // The root lookup runs even when the account is not signed in. It then uses whatever
             // access token was stored.
             OneData oneData = GetOneData();
-            // The value from GetOneData replaces the OneDrive_Root read from settings.
-            RootPath = oneData.root;
+            // A root from GetOneData replaces the OneDrive_Root read from settings.
+            RootPath = oneData.root ?? RootPath;
             resourceid = oneData.resourceid;
             Utility.SetClipboard("resourceid", resourceid);
         }
@@ -95,13 +108,16 @@ namespace OneDrive
         /// </summary>
         private bool RefreshToken()
         {
-            var client = new HttpClient();
             var form = new FormUrlEncodedContent(new Dictionary<string, string> {
                 { "client_id", OneDrive_ClientId }, { "refresh_token", OneDrive_RefreshToken }, { "grant_type", "refresh_token" } });
-            HttpResponseMessage message = client.PostAsync(Properties.Settings.Default.tokenurl, form).Result;
-            if (!message.IsSuccessStatusCode)
-                return false;
-            var answer = ParseItemJson<TokenAnswer>(message.Content.ReadAsStringAsync().Result);
+            TokenAnswer answer;
+            using (var client = new HttpClient())
+            using (HttpResponseMessage message = client.PostAsync(Properties.Settings.Default.tokenurl, form).Result)
+            {
+                if (!message.IsSuccessStatusCode)
+                    return false;
+                answer = ParseItemJson<TokenAnswer>(message.Content.ReadAsStringAsync().Result);
+            }
             AccessToken_Expiration = DateTime.Now.AddSeconds(answer.expires_in);
             OneDrive_AccessToken = answer.access_token;
             OneDrive_RefreshToken = answer.refresh_token;
@@ -141,18 +157,23 @@ namespace OneDrive
             // select=id asks the service to return only the id field of the drive root.
             Uri req = new Uri(uri + "/root?select=id");
 
-            var client = new HttpClient();
+            byte[] result;
+            using (var client = new HttpClient())
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, req);
+                request.Headers.Add("Authorization", "bearer " + OneDrive_AccessToken);
+                var response = client.SendAsync(request);
 
-            var request = new HttpRequestMessage(HttpMethod.Get, req);
-            request.Headers.Add("Authorization", "bearer " + OneDrive_AccessToken);
-            var response = client.SendAsync(request);
-
-            // .Result blocks this thread until the response arrives. The method is called from the
-            // Task.Run started in Init.
-            HttpResponseMessage message = response.Result;
-
-            HttpContent content = message.Content;
-            byte[] result = content.ReadAsByteArrayAsync().Result;
+                // .Result blocks this thread until the response arrives. The method is called from the
+                // Task.Run started in Init.
+                using (HttpResponseMessage message = response.Result)
+                {
+                    // An error answer is not read as the root.
+                    message.EnsureSuccessStatusCode();
+                    HttpContent content = message.Content;
+                    result = content.ReadAsByteArrayAsync().Result;
+                }
+            }
 
             string json = UTF8Encoding.UTF8.GetString(result);
 

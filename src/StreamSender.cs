@@ -31,6 +31,7 @@ namespace OneDrive
         /// </summary>
         private const int packetlen = 50 * 188;
         private byte[] packet = new byte[packetlen];
+        private static readonly int tpsize = Marshal.SizeOf(typeof(TS_packet.TOT_transport_packet));
         private DateTime StartTime;
         private DateTime InitialTime;
         private bool TOTinit;
@@ -71,12 +72,12 @@ namespace OneDrive
                 {
                     ct.ThrowIfCancellationRequested();
 
-                    // A tail shorter than a full buffer stays at the start of packet, and
+                    // A tail short of a full buffer is kept after the bytes already held, and
                     // packet_last makes the next read fill in after it.
-                    if (datalen < packetlen)
+                    if (datalen < packetlen - packet_last)
                     {
-                        data.Read(packet, 0, (int)datalen);
-                        packet_last = (int)datalen;
+                        data.Read(packet, packet_last, (int)datalen);
+                        packet_last += (int)datalen;
                         break;
                     }
                     else
@@ -89,12 +90,13 @@ namespace OneDrive
                     // Pinned so PtrToStructure can read packets at fixed addresses; freed after
                     // each buffer.
                     GCHandle pin = GCHandle.Alloc(packet, GCHandleType.Pinned);
-                    for (int i = 0; i < packetlen; i += 188)
+                    // Only offsets that leave a whole structure inside the buffer are read.
+                    for (int i = 0; i <= packetlen - tpsize; i += 188)
                     {
                         TS_packet.TOT_transport_packet tp = (TS_packet.TOT_transport_packet)Marshal.PtrToStructure(pin.AddrOfPinnedObject() + i, typeof(TS_packet.TOT_transport_packet));
                         // When a 188-byte boundary has no sync byte, step one byte at a time until
                         // one is found; later steps keep that new alignment.
-                        while (!tp.IsSync && (i = i + 1) < packetlen)
+                        while (!tp.IsSync && (i = i + 1) <= packetlen - tpsize)
                         {
                             tp = (TS_packet.TOT_transport_packet)Marshal.PtrToStructure(pin.AddrOfPinnedObject() + i, typeof(TS_packet.TOT_transport_packet));
                         }
@@ -150,46 +152,53 @@ namespace OneDrive
                             packet_last = 0;
                         }
 
-                        us.SendAsync(packet, packetlen, Config.SendToHost, Config.SentToPort);
+                        us.Send(packet, packetlen, Config.SendToHost, Config.SentToPort);
                         System.Threading.Thread.Sleep(3);
 
                         GCHandle pin = GCHandle.Alloc(packet, GCHandleType.Pinned);
-                        for (int i = 0; i < packetlen; i += 188)
+                        try
                         {
-                            TS_packet.TOT_transport_packet tp = (TS_packet.TOT_transport_packet)Marshal.PtrToStructure(pin.AddrOfPinnedObject() + i, typeof(TS_packet.TOT_transport_packet));
-                            while (!tp.IsSync && (i = i + 1) < packetlen)
+                            for (int i = 0; i <= packetlen - tpsize; i += 188)
                             {
-                                tp = (TS_packet.TOT_transport_packet)Marshal.PtrToStructure(pin.AddrOfPinnedObject() + i, typeof(TS_packet.TOT_transport_packet));
-                            }
-                            if (tp.IsTOT)
-                            {
-                                if (!TOTinit)
+                                TS_packet.TOT_transport_packet tp = (TS_packet.TOT_transport_packet)Marshal.PtrToStructure(pin.AddrOfPinnedObject() + i, typeof(TS_packet.TOT_transport_packet));
+                                while (!tp.IsSync && (i = i + 1) <= packetlen - tpsize)
                                 {
-                                    // Wall clock and stream clock start together at the first TOT.
-                                    StartTime = DateTime.Now;
-                                    InitialTime = tp.JST_time;
-                                    TOTinit = true;
+                                    tp = (TS_packet.TOT_transport_packet)Marshal.PtrToStructure(pin.AddrOfPinnedObject() + i, typeof(TS_packet.TOT_transport_packet));
                                 }
-
-                                TimeSpan now = DateTime.Now - StartTime;
-                                TimeSpan pt = tp.JST_time - InitialTime;
-
-                                // A zero SendDuration means no limit; past it, sending ends as a
-                                // cancellation.
-                                if (SendDuration > TimeSpan.FromSeconds(0) && pt > SendDuration)
+                                if (tp.IsTOT)
                                 {
-                                    throw new OperationCanceledException();
-                                }
+                                    if (!TOTinit)
+                                    {
+                                        // Wall clock and stream clock start together at the first TOT.
+                                        StartTime = DateTime.Now;
+                                        InitialTime = tp.JST_time;
+                                        TOTinit = true;
+                                    }
 
-                                // Sleep only when the stream runs more than 5 s ahead: at stream
-                                // 12 s and wall 6 s, sleep 6 s.
-                                if (pt - now > TimeSpan.FromSeconds(5))
-                                {
-                                    System.Threading.Thread.Sleep(pt - now);
+                                    TimeSpan now = DateTime.Now - StartTime;
+                                    TimeSpan pt = tp.JST_time - InitialTime;
+
+                                    // A zero SendDuration means no limit; past it, sending ends as a
+                                    // cancellation.
+                                    if (SendDuration > TimeSpan.FromSeconds(0) && pt > SendDuration)
+                                    {
+                                        throw new OperationCanceledException();
+                                    }
+
+                                    // Sleep only when the stream runs more than 5 s ahead: at stream
+                                    // 12 s and wall 6 s, sleep 6 s.
+                                    if (pt - now > TimeSpan.FromSeconds(5))
+                                    {
+                                        System.Threading.Thread.Sleep(pt - now);
+                                    }
                                 }
                             }
                         }
-                        pin.Free();
+                        finally
+                        {
+                            // Freed also when the send ends past SendDuration.
+                            pin.Free();
+                        }
                     }
                 }
                 if (dispose)

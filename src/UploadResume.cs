@@ -34,7 +34,8 @@ namespace OneDrive {
 
         /// <summary>
         /// Returns the response body of the last piece, an empty string when the stream has no
-        /// bytes left to send, or null when no session could be created.
+        /// bytes left to send, or null when no session could be created or a piece failed; errorstr
+        /// then holds the reason.
         /// </summary>
         public async Task<string> Upload() {
             string result = "";
@@ -43,14 +44,17 @@ namespace OneDrive {
                 return null;
             }
             uploadurl = us.uploadUrl;
-            // TotalByte is the full stream length even if Position is not zero, so it is the total
-            // given in every Content-Range header.
-            TotalByte = upcontent.Length;
+            // TotalByte counts the bytes from the current Position on, the ones that are sent, so
+            // it is the total given in every Content-Range header.
+            TotalByte = upcontent.Length - upcontent.Position;
             offset = 0;
 
             Stream sbuf;
             while((sbuf = SplitStreamNext()) != null) {
                 result = await UploadContent_Fragment(sbuf);
+                if (errorstr != null) {
+                    return null;
+                }
             }
 
             return result;
@@ -86,9 +90,11 @@ namespace OneDrive {
 
                 // Signs in only when no token is held; a 401 clears the token so that the next
                 // call signs in again.
+                bool signedin = false;
                 if (string.IsNullOrEmpty(access_token)) {
                     WebWindow.LoginLiveID lv = new LoginLiveID();
                     access_token = await lv.Login(default(CancellationToken));
+                    signedin = true;
                 }
 
                 try {
@@ -104,9 +110,9 @@ namespace OneDrive {
                     req.Content = cont;
 
                     using (HttpResponseMessage res_get = await http.SendAsync(req, ct)) {
-                        // Retries after a fresh sign-in with no retry limit, so a sign-in that
-                        // keeps returning a rejected token repeats this call indefinitely.
-                        if (res_get.StatusCode == System.Net.HttpStatusCode.Unauthorized) {
+                        // Retries after a fresh sign-in, unless this call has just signed in: a
+                        // token that sign-in gives and the server refuses is an error.
+                        if (res_get.StatusCode == System.Net.HttpStatusCode.Unauthorized && !signedin) {
                             access_token = "";
                             errorstr = "Authorized...";
                             return await CreateUploadSession(ct);
@@ -141,9 +147,11 @@ namespace OneDrive {
 
             ct.ThrowIfCancellationRequested();
 
+            bool signedin = false;
             if (string.IsNullOrEmpty(access_token)) {
                 WebWindow.LoginLiveID lv = new LoginLiveID();
                 access_token = await lv.Login(ct);
+                signedin = true;
             }
             long length = uploadcontent.Length;
             using (HttpClient http = new HttpClient(new RetryHandler(new HttpClientHandler()))) {
@@ -156,16 +164,20 @@ namespace OneDrive {
                         // 0-52428799/TotalByte".
                         content.Headers.Add("Content-Range", string.Format("bytes {0}-{1}/{2}", this.offset, (this.offset + length - 1), TotalByte));
                         string uploadurl2 = uploadurl;
-                        uploadurl2 += "?access_token=" + Uri.EscapeUriString(this.access_token);
+                        uploadurl2 += "?access_token=" + Uri.EscapeDataString(this.access_token);
                         using (HttpResponseMessage res = await http.PutAsync(uploadurl2, content, ct)) {
-                            if (res.StatusCode == System.Net.HttpStatusCode.Unauthorized) {
+                            // A token this call has just signed in for is not tried again.
+                            if (res.StatusCode == System.Net.HttpStatusCode.Unauthorized && !signedin) {
                                 access_token = "";
                                 errorstr = "Authorized...";
+                                // The piece is sent again from its first byte.
+                                uploadcontent.Position = 0;
                                 return await UploadContent_Fragment(uploadcontent, ct);
                             }
                             res.EnsureSuccessStatusCode();
 
                             response = await res.Content.ReadAsStringAsync();
+                            errorstr = null;
                         }
                     } catch (HttpRequestException ex) {
                         errorstr = ex.Message;
@@ -175,8 +187,8 @@ namespace OneDrive {
                 }
             }
 
-            // The offset advances even when the request failed and errorstr was set, so the next
-            // piece is declared at the following range.
+            // The offset advances even when the request failed; errorstr is then set and Upload
+            // sends no further piece.
             this.offset += length;
 
             return response;

@@ -83,6 +83,16 @@ namespace OneDrive.Tests
             Assert.Equal(stub.Recording, File.ReadAllBytes(stub.Local("uploads/" + id + ".bin")));
             Assert.Equal("{\"data\":\"0,1,3,4,\"}", (string)JObject.Parse(File.ReadAllText(stub.Local("uploads/" + id + ".json")))["uparam1"]);
             Assert.Contains("filesize=" + stub.Recording.Length, File.ReadAllText(stub.Local("uploads/" + id + ".schedule")));
+
+            // More than four parts of DownloadBlock: every part is posted.
+            var large = new byte[4 * OneDriveControl.DownloadBlock + 1000];
+            new Random(4).NextBytes(large);
+            File.WriteAllBytes(stub.Local("large.bin"), large);
+            Assert.Equal(0, stub.Run("upload", stub.Local("large.bin"), "/").Item1);
+            run = stub.Run("queue", "/large.bin", "0", "0");
+            Assert.Equal(0, run.Item1);
+            Assert.Equal(large, File.ReadAllBytes(stub.Local("uploads/" + run.Item2.Trim() + ".bin")));
+            Assert.Equal(0, stub.Run("delete", "/large.bin").Item1);
         }
 
         [Fact]

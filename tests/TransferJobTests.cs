@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace OneDrive.Tests
@@ -33,21 +36,40 @@ namespace OneDrive.Tests
         }
 
         [Fact]
-        public void Upload_StoresTheSameBytes()
+        public async Task Upload_StoresTheSameBytes()
         {
             var file = LocalFile("plain.bin", 100 * 1024);
             Folder("Plain");
             Assert.Equal(0, stub.Run("upload", file, "/Plain").Item1);
             Assert.Equal(File.ReadAllBytes(file), stub.Held("/Plain/plain.bin"));
+
+            var marked = LocalFile("#1 of 100%.bin", 1000);
+            Assert.Equal(0, stub.Run("upload", marked, "/Plain").Item1);
+            Assert.Equal(File.ReadAllBytes(marked), stub.Held("/Plain/" + Uri.EscapeDataString("#1 of 100%.bin")));
+
+            // A token that has run out: the server answers 401, and the file is sent again whole.
+            var control = new OneDriveControl();
+            typeof(OneDriveControl).GetField("access_token", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(control, "expired");
+            using (var stream = File.OpenRead(file))
+                Assert.NotEmpty(await control.UploadFileByPath(stream, "again.bin", "/Plain", CancellationToken.None));
+            Assert.Equal(File.ReadAllBytes(file), stub.Held("/Plain/again.bin"));
         }
 
         [Fact]
-        public void UploadSession_StoresTheSameBytes()
+        public async Task UploadSession_StoresTheSameBytes()
         {
             var file = LocalFile("session.bin", 100 * 1024);
             Folder("Session");
             Assert.Equal(0, stub.Run("upload-session", file, "/Session").Item1);
             Assert.Equal(File.ReadAllBytes(file), stub.Held("/Session/session.bin"));
+
+            // A stream already read past its start: the rest is sent, and the session completes.
+            using (var stream = File.OpenRead(file))
+            {
+                stream.Position = 10;
+                Assert.NotNull(await new OneDriveControl().SaveToOneDrive("/Session", "rest.bin", stream));
+            }
+            Assert.Equal(File.ReadAllBytes(file).Skip(10), stub.Held("/Session/rest.bin"));
         }
 
         [Fact]
@@ -59,6 +81,12 @@ namespace OneDrive.Tests
             Assert.Equal("1", run.Item2.Trim());
             Assert.Equal(File.ReadAllBytes(file), stub.Held("/Split/split.bin"));
             Assert.Contains("lastModifiedDateTime: 2024-01-02T03:04:05", stub.Run("info", "/Split/split.bin").Item2);
+
+            // Two pieces of the 60 MiB that each request carries.
+            var large = LocalFile("split-large.bin", 60 * 1024 * 1024 + 1000);
+            Assert.Equal("1", stub.Run("upload-split", large, Folder("SplitLarge")).Item2.Trim());
+            Assert.Equal(File.ReadAllBytes(large), stub.Held("/SplitLarge/split-large.bin"));
+            Assert.Equal(0, stub.Run("delete", "/SplitLarge").Item1);
         }
 
         [Fact]
@@ -106,7 +134,7 @@ namespace OneDrive.Tests
         }
 
         [Fact]
-        public void Copy_WritesBytesTrailerAndWriteTime_OrRefuses()
+        public async Task Copy_WritesBytesTrailerAndWriteTime_OrRefuses()
         {
             var file = LocalFile("copy.bin", 5 * 1024 * 1024 + 7);
             var when = new DateTime(2024, 5, 6, 7, 8, 9);
@@ -122,6 +150,11 @@ namespace OneDrive.Tests
             // The ledger already holds more than the drive can take.
             File.WriteAllBytes(to + "usespace", BitConverter.GetBytes(long.MaxValue / 2));
             Assert.Equal("2", stub.Run("copy", file, to).Item2.Trim());
+            // A ledger too short to hold its total is an error, not a wait.
+            File.WriteAllBytes(to + "usespace", new byte[3]);
+            var damaged = Task.Run(() => stub.Run("copy", file, to));
+            Assert.Same(damaged, await Task.WhenAny(damaged, Task.Delay(30000)));
+            Assert.Equal(1, (await damaged).Item1);
         }
     }
 }

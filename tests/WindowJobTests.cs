@@ -31,10 +31,16 @@ namespace OneDrive.Tests
         public void Form1_ListsTheRoot_AndAFolderOnADoubleClick_AndGoesBackUp()
         {
             Form1 form = null;
-            var ui = new Thread(() => Application.Run(form = new Form1()));
+            var ui = new Thread(() => Application.Run(form = new Form1())) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
-            Func<string[]> rows = () => (string[])form.Invoke(new Func<string[]>(() => form.list.Items.Cast<ListViewItem>().Select(x => x.Text).ToArray()));
+            // The listing runs on the window's own thread, which answers in time unless it is blocked.
+            Func<string[]> rows = () =>
+            {
+                var call = form.BeginInvoke(new Func<string[]>(() => form.list.Items.Cast<ListViewItem>().Select(x => x.Text).ToArray()));
+                Assert.True(call.AsyncWaitHandle.WaitOne(20000));
+                return (string[])form.EndInvoke(call);
+            };
             Action<string> open = name => ((System.Threading.Tasks.Task)form.Invoke(new Func<System.Threading.Tasks.Task>(() =>
             {
                 form.list.Items.Cast<ListViewItem>().First(x => x.Text == name).Selected = true;
@@ -51,8 +57,8 @@ namespace OneDrive.Tests
             }
             finally
             {
-                form.Invoke(new Action(form.Close));
-                ui.Join();
+                form.BeginInvoke(new Action(form.Close));
+                ui.Join(20000);
             }
         }
 

@@ -8,8 +8,7 @@ namespace OneDriveView
 {
     /// <summary>
     /// Browses the drive: the root's children at the start, a folder's children on a double-click,
-    /// the parent again from the ".." row. OneDriveControl blocks on .Result inside its async
-    /// calls, so it is called off the UI thread.
+    /// the parent again from the ".." row.
     /// </summary>
     public class Form1 : Form
     {
@@ -43,7 +42,7 @@ namespace OneDriveView
 
         internal Task Open(string path)
         {
-            return Task.Run(() => control.GetFolder_path(path).Result)
+            return control.GetFolder_path(path)
                 .ContinueWith(t => Show(path, t), TaskScheduler.FromCurrentSynchronizationContext());
         }
 

@@ -244,7 +244,7 @@ namespace Stubs
             }
             if (method == "GET" && suffix == "" && query.ContainsKey("select"))
             {
-                answer = new JObject { ["id"] = item.Id, ["resourceid"] = item.Id, ["root"] = PathOf(item) };
+                answer = new JObject { ["@odata.context"] = baseUrl + "/v1.0/$metadata#items/$entity", ["id"] = item.Id };
                 return 200;
             }
             if (method == "GET" && suffix == "")
