@@ -330,7 +330,9 @@ namespace OneDrive
             var queryjson = JsonSerialize<Query>(query);
 
 
-            using (var client = new HttpClient())
+            var client = new HttpClient();
+            // The client and the responses are released once the schedule call is answered.
+            using (client)
             {
                 var reqm = new HttpRequestMessage(HttpMethod.Post, Properties.Settings.Default.uploadurl);
 

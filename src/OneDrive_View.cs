@@ -32,7 +32,8 @@ namespace OneDrive
         #region signin
         /// <summary>
         /// Sign-in runs on a thread-pool task so the caller is not blocked by the token refresh and
-        /// root lookup; a failure there is left in errorstr.
+        /// root lookup.
+        /// A failure there is left in errorstr.
         /// </summary>
         public void Init()
         {
@@ -157,8 +158,9 @@ namespace OneDrive
             // select=id asks the service to return only the id field of the drive root.
             Uri req = new Uri(uri + "/root?select=id");
 
-            byte[] result;
-            using (var client = new HttpClient())
+            var client = new HttpClient();
+            // The client and the response are released once the answer is read.
+            using (client)
             {
                 var request = new HttpRequestMessage(HttpMethod.Get, req);
                 request.Headers.Add("Authorization", "bearer " + OneDrive_AccessToken);
@@ -166,21 +168,22 @@ namespace OneDrive
 
                 // .Result blocks this thread until the response arrives. The method is called from the
                 // Task.Run started in Init.
-                using (HttpResponseMessage message = response.Result)
+                HttpResponseMessage message = response.Result;
+                using (message)
                 {
                     // An error answer is not read as the root.
                     message.EnsureSuccessStatusCode();
                     HttpContent content = message.Content;
-                    result = content.ReadAsByteArrayAsync().Result;
+                    byte[] result = content.ReadAsByteArrayAsync().Result;
+
+                    string json = UTF8Encoding.UTF8.GetString(result);
+
+                    var serializer = new DataContractJsonSerializer(typeof(OneData));
+                    var stream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(json));
+
+                    return (OneData)serializer.ReadObject(stream);
                 }
             }
-
-            string json = UTF8Encoding.UTF8.GetString(result);
-
-            var serializer = new DataContractJsonSerializer(typeof(OneData));
-            var stream = new MemoryStream(UTF8Encoding.UTF8.GetBytes(json));
-
-            return (OneData)serializer.ReadObject(stream);
         }
 
         #endregion signin
