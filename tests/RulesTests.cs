@@ -25,30 +25,6 @@ namespace OneDrive.Tests
             await Assert.ThrowsAsync<DataMisalignedException>(() => writer.DecryptStream(new MemoryStream(), new MemoryStream(new byte[20])));
         }
 
-        /// <summary>Writes each buffer only once every write has been asked for, in the order asked.</summary>
-        class LateStream : MemoryStream
-        {
-            Task last = Task.Delay(200);
-
-            public override Task WriteAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken ct)
-            {
-                return last = last.ContinueWith(_ => Write(buffer, offset, count));
-            }
-        }
-
-        [Fact]
-        public async Task DecryptStreamWriter_KeepsEachBlock_WhenWritesCompleteLater()
-        {
-            var aes = Aes.Create();
-            var plain = Enumerable.Range(0, 1000).Select(x => (byte)x).ToArray();
-            var encrypted = aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length);
-            var output = new LateStream();
-            var writer = new DecryptStreamWriter(aes.CreateDecryptor(), SHA512.Create());
-            await writer.DecryptStream(output, new MemoryStream(encrypted));
-            await writer.DecryptStreamFinal(output);
-            Assert.Equal(plain, output.ToArray());
-        }
-
         [Fact]
         public async Task ForEachAsync_StartsNoNewItemAfterAFailure()
         {

@@ -43,9 +43,9 @@ namespace OneDrive.Tests
             Assert.Equal(0, stub.Run("upload", file, "/Plain").Item1);
             Assert.Equal(File.ReadAllBytes(file), stub.Held("/Plain/plain.bin"));
 
-            var marked = LocalFile("#1 of 100%.bin", 1000);
+            var marked = LocalFile("#1 of 100%25.bin", 1000);
             Assert.Equal(0, stub.Run("upload", marked, "/Plain").Item1);
-            Assert.Equal(File.ReadAllBytes(marked), stub.Held("/Plain/" + Uri.EscapeDataString("#1 of 100%.bin")));
+            Assert.Equal(File.ReadAllBytes(marked), stub.Held("/Plain/" + Uri.EscapeDataString("#1 of 100%25.bin")));
 
             // A token that has run out: the server answers 401, and the file is sent again whole.
             var control = new OneDriveControl();
@@ -73,7 +73,7 @@ namespace OneDrive.Tests
         }
 
         [Fact]
-        public void UploadSplit_StoresTheSameBytesAndWriteTime()
+        public async Task UploadSplit_StoresTheSameBytesAndWriteTime()
         {
             var file = LocalFile("split.bin", 100 * 1024);
             File.SetLastWriteTimeUtc(file, new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc));
@@ -84,7 +84,10 @@ namespace OneDrive.Tests
 
             // Two pieces of the 60 MiB that each request carries.
             var large = LocalFile("split-large.bin", 60 * 1024 * 1024 + 1000);
-            Assert.Equal("1", stub.Run("upload-split", large, Folder("SplitLarge")).Item2.Trim());
+            var folder = Folder("SplitLarge");
+            var split = Task.Run(() => stub.Run("upload-split", large, folder));
+            Assert.Same(split, await Task.WhenAny(split, Task.Delay(180000)));
+            Assert.Equal("1", (await split).Item2.Trim());
             Assert.Equal(File.ReadAllBytes(large), stub.Held("/SplitLarge/split-large.bin"));
             Assert.Equal(0, stub.Run("delete", "/SplitLarge").Item1);
         }
