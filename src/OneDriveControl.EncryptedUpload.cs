@@ -84,17 +84,17 @@ namespace OneDrive
                 continue;
               var ms = await DownloadBuf(target_folder, cancellationToken);
 
-              byte[] hash_ori;
+              byte[] serverHash;
               using (ms)
-                hash_ori = new SHA512Managed().ComputeHash(ms);
+                serverHash = new SHA512Managed().ComputeHash(ms);
 
-              byte[] hash_ori2;
+              byte[] localHash;
               using (FileStream fs2 = new FileStream(destPath + "\\" + x.ToString("0000"), FileMode.Open))
-                hash_ori2 = new SHA512Managed().ComputeHash(fs2);
+                localHash = new SHA512Managed().ComputeHash(fs2);
 
               // A failed response may still have stored the chunk. A server copy with the same
               // SHA-512 as the local file counts as stored.
-              if (hash_ori.SequenceEqual(hash_ori2)) break;
+              if (serverHash.SequenceEqual(localHash)) break;
             }
           }
         }, 80, cancellationToken, false);

@@ -66,19 +66,19 @@ namespace OneDrive
             // Block 0 begins with a 4-byte little-endian header. Only its low 24 bits are the
             // block count, because the top byte may hold other data.
             MemoryStream ret = await DownloadItem(target_folder, 0, cancellationToken);
-            byte[] mkv1_3 = new byte[4];
-            ret.Read(mkv1_3, 0, 4);
-            int client_eCount = BitConverter.ToInt32(mkv1_3, 0);
+            byte[] header = new byte[4];
+            ret.Read(header, 0, 4);
+            int blockcount = BitConverter.ToInt32(header, 0);
             // For example, header bytes 05 00 00 2A give 0x2A000005, and masking leaves 5.
-            client_eCount &= 0xffffff;
+            blockcount &= 0xffffff;
             // Every block's download is awaited, and a failure reaches the caller.
-            await Task.WhenAll(Enumerable.Range(0, client_eCount).Select(async x =>
+            await Task.WhenAll(Enumerable.Range(0, blockcount).Select(async x =>
             {
-                MemoryStream ret0 = new MemoryStream();
-                ret0 = await DownloadItem(target_folder, x, cancellationToken);
+                MemoryStream block = new MemoryStream();
+                block = await DownloadItem(target_folder, x, cancellationToken);
                 // The lock serialises appends to the shared stream because blocks arrive from
                 // parallel workers.
-                lock (ret) ret0.WriteTo(ret);
+                lock (ret) block.WriteTo(ret);
             }));
         }
 
@@ -102,12 +102,12 @@ namespace OneDrive
         {
             DriveInfo info = new DriveInfo(Path.GetFullPath(destinationPath).Substring(0, 1));
             // The file alone must fit in 80% of the current free space.
-            double obestMegaSize = info.AvailableFreeSpace * 0.8;
+            double freeSpaceLimit = info.AvailableFreeSpace * 0.8;
             // Separately, the running total reserved in the "usespace" ledger must stay within 80%
             // of the drive's total size. For example, on a 100 GB drive with 70 GB already
             // reserved, a 15 GB file is refused.
-            double obestMegaSize0 = info.TotalSize * 0.8;
-            if (filesize > obestMegaSize) return false;
+            double totalSpaceLimit = info.TotalSize * 0.8;
+            if (filesize > freeSpaceLimit) return false;
             bool ret = false;
             // The ledger is opened with FileShare.None, so concurrent callers fail to open it and
             // end up in the catch. Only that failure, a plain IOException, is retried until the
@@ -128,7 +128,7 @@ namespace OneDrive
                                 size = _reader.ReadInt64();
                             }
                         }
-                        if (size + filesize > obestMegaSize0)
+                        if (size + filesize > totalSpaceLimit)
                         {
                             ret = false;
                             break;
@@ -216,9 +216,9 @@ namespace OneDrive
                 // The work is spread over ten workers. Worker x takes indices x, x+10, x+20 and so
                 // on, up to uploadresponse.whole_p.
                 Task<int>[] arrayTask = new Task<int>[10];
-                for (int rep1 = 0; rep1 < 10; rep1++)
+                for (int worker = 0; worker < 10; worker++)
                 {
-                    int x = rep1;
+                    int x = worker;
                     arrayTask[x] = Task.Run(async () =>
                     {
                         for (int i = x; i < uploadresponse.whole_p; i += 10)
@@ -397,9 +397,9 @@ namespace OneDrive
             {
                 ServicePointManager.MaxServicePointIdleTime = 20000;
                 Task<int>[] arrayTask = new Task<int>[10];
-                for (int rep1 = 0; rep1 < 10; rep1++)
+                for (int worker = 0; worker < 10; worker++)
                 {
-                    int x = rep1;
+                    int x = worker;
                     arrayTask[x] = Task.Run(async () =>
                     {
                         bool ret = false;
@@ -475,21 +475,21 @@ namespace OneDrive
                                     // For example, a 100 MiB file gives 2.
                                     int wholesize = (int)(filesize / 0x4000000);
                                     if (filesize % 0x4000000 > 0) wholesize++;
-                                    byte[] wholeSize = new byte[4];
+                                    byte[] trailer = new byte[4];
                                     // For workers with x+1 >= count, the top byte carries the
                                     // seconds of the last write time. Readers mask this off with
                                     // 0xffffff.
                                     if (x + 1 >= wholesize)
                                     {
-                                        byte[] wholeSize2 = BitConverter.GetBytes(wholesize | (int)utime.Second << 24);
-                                        Array.Copy(wholeSize2, wholeSize, 4);
+                                        byte[] stampedTrailer = BitConverter.GetBytes(wholesize | (int)utime.Second << 24);
+                                        Array.Copy(stampedTrailer, trailer, 4);
                                     }
                                     else
                                     {
-                                        Array.Copy(BitConverter.GetBytes(wholesize), wholeSize, 4);
+                                        Array.Copy(BitConverter.GetBytes(wholesize), trailer, 4);
                                     }
                                     destinationStream.Position = filesize;
-                                    await destinationStream.WriteAsync(wholeSize, 0, 4);
+                                    await destinationStream.WriteAsync(trailer, 0, 4);
                                 }
                             }
                         }
@@ -521,14 +521,14 @@ namespace OneDrive
             int blockcount = (int)((target.size - 1) / DownloadBlock).Value + 1;
             await EnumerableExtensions.ForEachAsync(Enumerable.Range(0, blockcount), async x =>
             {
-                using (MemoryStream ret0 = await DownloadItem(target, x, cancellationToken))
+                using (MemoryStream block = await DownloadItem(target, x, cancellationToken))
                 {
                     lock (ret)
                     {
                         // Blocks finish out of order, so each one is written at its own offset
                         // under the lock.
                         ret.Position = x * DownloadBlock;
-                        ret0.WriteTo(ret);
+                        block.WriteTo(ret);
                     }
                 }
             }, 10, cancellationToken, false);
