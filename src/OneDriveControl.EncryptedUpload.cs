@@ -215,11 +215,10 @@ namespace OneDrive
         using (var stream = File.Create(destinationPath + "\\0000"))
         using (BinaryWriter binaryWriter = new BinaryWriter(stream, Encoding.Unicode))
         {
-          int num2 = 1;
           // The top byte of the header count holds the value 1 and the low 24 bits hold the chunk
-          // count. For example, 5 chunks are written as 0x01000005. Line 209 masks the top byte
+          // count. For example, 5 chunks are written as 0x01000005. The return masks the top byte
           // off again, so callers get only the count.
-          num |= num2 << 24;
+          num |= 1 << 24;
 
           binaryWriter.Write((Int32)num);
           binaryWriter.Write((byte[])ivec);

@@ -74,8 +74,7 @@ namespace OneDrive
             // Every block's download is awaited, and a failure reaches the caller.
             await Task.WhenAll(Enumerable.Range(0, blockcount).Select(async x =>
             {
-                MemoryStream block = new MemoryStream();
-                block = await DownloadItem(target_folder, x, cancellationToken);
+                MemoryStream block = await DownloadItem(target_folder, x, cancellationToken);
                 // The lock serialises appends to the shared stream because blocks arrive from
                 // parallel workers.
                 lock (ret) block.WriteTo(ret);

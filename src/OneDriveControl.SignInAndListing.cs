@@ -198,11 +198,10 @@ namespace OneDrive
             cancellationToken.ThrowIfCancellationRequested();
 
             string uri = "/drive/items/" + target_id + "?expand=children";
-            var behind = this;
             var json = await this.GetItemJson(uri,cancellationToken);
 
             // All nextLink pages are fetched and merged before the folder is returned.
-            return await CheckNextItem(behind.ParseItemJson<FolderRequest>(json), cancellationToken);
+            return await CheckNextItem(this.ParseItemJson<FolderRequest>(json), cancellationToken);
         }
 
         /// <summary>
@@ -213,10 +212,9 @@ namespace OneDrive
             cancellationToken.ThrowIfCancellationRequested();
 
             string uri = "/drive/root:/" + target_path + ":/children";
-            var behind = this;
             var json = await this.GetItemJson(uri,cancellationToken);
 
-            return await CheckNextItem(behind.ParseItemJson<FolderRequest>(json), cancellationToken);
+            return await CheckNextItem(this.ParseItemJson<FolderRequest>(json), cancellationToken);
         }
 
         /// <summary>
@@ -229,10 +227,9 @@ namespace OneDrive
             if (string.IsNullOrEmpty(item.nextLink))
                 return item;
 
-            var behind = this;
             var json = await this.GetItemJson(item.nextLink,cancellationToken);
 
-            FolderRequest fr = await CheckNextItem(behind.ParseItemJson<FolderRequest>(json), cancellationToken);
+            FolderRequest fr = await CheckNextItem(this.ParseItemJson<FolderRequest>(json), cancellationToken);
 
             item.value.AddRange(fr.value);
             item.nextLink = fr.nextLink;
@@ -250,10 +247,9 @@ namespace OneDrive
             if (string.IsNullOrEmpty(item.nextLink))
                 return item;
 
-            var behind = this;
             var json = await this.GetItemJson(item.nextLink,cancellationToken);
 
-            SearchRequest fr = await CheckNextSearchItem(behind.ParseItemJson<SearchRequest>(json), cancellationToken);
+            SearchRequest fr = await CheckNextSearchItem(this.ParseItemJson<SearchRequest>(json), cancellationToken);
 
             item.value.AddRange(fr.value);
             item.nextLink = fr.nextLink;
@@ -296,10 +292,9 @@ namespace OneDrive
             // The query text is URL-encoded, while the path and id arguments elsewhere are
             // inserted as given.
             string uri = "/drive/root/view.search?q=" + WebUtility.UrlEncode(target_str);
-            var behind = this;
             var json = await this.GetItemJson(uri,cancellationToken);
 
-            return await behind.CheckNextSearchItem(behind.ParseItemJson<SearchRequest>(json), cancellationToken);
+            return await this.CheckNextSearchItem(this.ParseItemJson<SearchRequest>(json), cancellationToken);
         }
         #endregion Upload, Download Task
 

@@ -361,7 +361,7 @@ namespace OneDrive
 
                     using (var res2 = await client.SendAsync(reqg))
                     {
-                        string hoge = await res2.Content.ReadAsStringAsync();
+                        await res2.Content.ReadAsStringAsync();
                     }
                 }
             }
