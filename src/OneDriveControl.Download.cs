@@ -43,7 +43,7 @@ namespace OneDrive
 							// in between.
 							lock (destination)
 							{
-								destination.Seek((long)x * DownloadBlock, SeekOrigin.Begin);
+								destination.Seek(x * DownloadBlock, SeekOrigin.Begin);
 								bufferstream.WriteTo(destination);
 							}
 						}

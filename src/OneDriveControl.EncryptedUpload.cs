@@ -220,14 +220,14 @@ namespace OneDrive
           // off again, so callers get only the count.
           num |= 1 << 24;
 
-          binaryWriter.Write((Int32)num);
-          binaryWriter.Write((byte[])ivec);
+          binaryWriter.Write(num);
+          binaryWriter.Write(ivec);
           //特異なソルト
-          binaryWriter.Write((byte[])salt);
+          binaryWriter.Write(salt);
           //ファイル名
-          binaryWriter.Write((String)fileName);
+          binaryWriter.Write(fileName);
           //ハッシュ値(SHA512)
-          binaryWriter.Write((byte[])hash);
+          binaryWriter.Write(hash);
         }
       }, cancellationToken);
       return num & 0x00FFFFFF;

@@ -212,7 +212,7 @@ namespace OneDrive
 
                             // Rangeの指定の仕方
                             // https://msdn.microsoft.com/ja-jp/library/system.net.http.headers.rangeheadervalue.aspx
-                            client.DefaultRequestHeaders.Range = new RangeHeaderValue((long)FromByte, (long)ToByte);
+                            client.DefaultRequestHeaders.Range = new RangeHeaderValue(FromByte, ToByte);
 
                             string request_url = APIbase + "/drive/items/" + target.id + "/content";
                             request_url += "?access_token=" + Uri.EscapeDataString(access_token);

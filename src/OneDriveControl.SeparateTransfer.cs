@@ -204,7 +204,7 @@ namespace OneDrive
             string datezone = utime.ToString("HH:mm zzz");
             // ToFileTimeUtc counts 100 ns ticks since 1601, so dividing by 10000 gives
             // milliseconds.
-            long date_h16 = (utime.ToFileTimeUtc()) / (long)10000;
+            long date_h16 = utime.ToFileTimeUtc() / 10000;
             var uploadresponse = await ResumableUpload(ChangeFilenameOneDrive(_FileInfo.Name), target_folder.parentReference.driveId, target_folder.id, target_folder.parentReference.teamSite, _FileInfo.Length, date_h16, datezone, cancellationToken); 
             var handler = new HttpClientHandler();
             handler.AllowAutoRedirect = false;
@@ -480,7 +480,7 @@ namespace OneDrive
                                     // 0xffffff.
                                     if (x + 1 >= wholesize)
                                     {
-                                        byte[] stampedTrailer = BitConverter.GetBytes(wholesize | (int)utime.Second << 24);
+                                        byte[] stampedTrailer = BitConverter.GetBytes(wholesize | utime.Second << 24);
                                         Array.Copy(stampedTrailer, trailer, 4);
                                     }
                                     else

@@ -37,7 +37,7 @@ namespace OneDrive
             var handelQueue = new Queue<MemoryStream>();
 
             StreamSender sender = new StreamSender(cancellationToken);
-            sender.SendDuration = TimeSpan.FromSeconds((double)durationsec);
+            sender.SendDuration = TimeSpan.FromSeconds(durationsec);
 
             // The seek point is the byte rate times startsec. With 1000 bytes per second and 2.5
             // s, that is 2500 bytes; with DownloadBlock 1000, this gives part 2 at offset 500.
@@ -60,7 +60,7 @@ namespace OneDrive
                 }
 
                 //引数のスタート秒分から送信開始
-                long restSeekBytes = (long)((double)oneSecByte * startsec);
+                long restSeekBytes = (long)(oneSecByte * startsec);
 
                 //どのファイルからさ？
                 PartNo = (int)(restSeekBytes / DownloadBlock);

@@ -114,7 +114,7 @@ namespace OneDrive
                             // it: 19,000,000 bytes over 10 s gives 1,900,000 bytes per second.
                             if (elapsed > TimeSpan.FromSeconds(5))
                             {
-                                ret = (long)(bytecounter / (double)elapsed.TotalSeconds);
+                                ret = (long)(bytecounter / elapsed.TotalSeconds);
                             }
                         }
                         bytecounter += 188;
