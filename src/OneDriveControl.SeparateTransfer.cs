@@ -472,8 +472,8 @@ namespace OneDrive
 
                                     // The trailer counts 64 MiB (0x4000000) blocks, rounded up.
                                     // For example, a 100 MiB file gives 2.
-                                    int wholesize = (int)(filesize / 0x4000000);
-                                    if (filesize % 0x4000000 > 0) wholesize++;
+                                    int wholesize = (int)(filesize / FileSplitSize);
+                                    if (filesize % FileSplitSize > 0) wholesize++;
                                     byte[] trailer = new byte[4];
                                     // For workers with x+1 >= count, the top byte carries the
                                     // seconds of the last write time. Readers mask this off with
